@@ -185,4 +185,188 @@ namespace PCSolver.Core
         public List<BrowserExtension> Extensions { get; set; } = new List<BrowserExtension>();
         public List<BrowserHome> Homes { get; set; } = new List<BrowserHome>();
     }
+
+    public class DefenderThreat
+    {
+        public string ThreatId { get; set; }
+        public string Name { get; set; }
+        public List<string> Files { get; set; }
+        public DateTime? DetectedUtc { get; set; }
+        public bool Active { get; set; }
+    }
+
+    /// <summary>
+    /// Every field starts unknown: null for the switches and the OneDrive folders (empty = none),
+    /// -1 for RestorePoints until the restore points are read.
+    /// </summary>
+    public class BackupStatus
+    {
+        public bool? RestoreOn { get; set; }
+        public bool RestorePolicyOff { get; set; }
+        public bool RestoreNeedsAdmin { get; set; }
+        public int RestorePoints { get; set; } = -1;
+        public DateTime? RestoreLastUtc { get; set; }
+        public bool? FileHistoryOn { get; set; }
+        public DateTime? FileHistoryLastUtc { get; set; }
+        public bool? OneDriveSignedIn { get; set; }
+        public List<string> OneDriveFolders { get; set; }
+    }
+
+    /// <summary>
+    /// Bytes stays -1 until the folder is counted.
+    /// </summary>
+    public class SpaceItem
+    {
+        public string Kind { get; set; }
+        public long Bytes { get; set; } = -1;
+        public bool Partial { get; set; }
+        public bool Cleanable { get; set; }
+        public bool NeedsAdmin { get; set; }
+        public string InsideOf { get; set; }
+    }
+
+    /// <summary>
+    /// OldDownloads and OldInstallers stay null when there is no Downloads folder.
+    /// </summary>
+    public class SpaceUse
+    {
+        public List<SpaceItem> Items { get; set; } = new List<SpaceItem>();
+        public int? OldDownloads { get; set; }
+        public long OldDownloadsBytes { get; set; }
+        public int? OldInstallers { get; set; }
+        public long OldInstallersBytes { get; set; }
+    }
+
+    public class PlannedFix
+    {
+        public Finding Finding { get; set; }
+        public string Label { get; set; }
+        public bool Reversible { get; set; }
+        public string Warning { get; set; }
+    }
+
+    public class ConnectionInfo
+    {
+        public string ExeName { get; set; }
+        public string ExePath { get; set; }
+        public int Connections { get; set; }
+        public bool Signed { get; set; }
+        public bool SignatureValid { get; set; }
+        public string Publisher { get; set; }
+    }
+
+    /// <summary>
+    /// Disks and Drives start empty. The record lists stay null and BugChecks30d -1 until their
+    /// logs are read, so "could not read" differs from "read and found nothing".
+    /// </summary>
+    public class HealthInputs
+    {
+        public List<DiskHealthInfo> Disks { get; set; } = new List<DiskHealthInfo>();
+        public List<DriveSpace> Drives { get; set; } = new List<DriveSpace>();
+        public int BugChecks30d { get; set; } = -1;
+        public List<Parse.BugCheckRecord> BugCheckRecords { get; set; }
+        public bool BugChecksCapped { get; set; }
+        public List<Parse.DumpCulprit> DumpCulprits { get; set; }
+        public bool DumpsNeedAdmin { get; set; }
+        public List<Parse.AppFailRecord> AppFails { get; set; }
+        public bool AppFailsCapped { get; set; }
+        public List<Parse.HardwareErrorRecord> HardwareErrors { get; set; }
+        public bool HardwareErrorsCapped { get; set; }
+        public List<Parse.PowerLossRecord> PowerLosses { get; set; }
+        public bool PowerLossesCapped { get; set; }
+    }
+
+    public class PerfSample
+    {
+        public double CpuPct { get; set; }
+        public double MemPct { get; set; }
+        public double? DiskBusyPct { get; set; }
+        public List<(string Name, double CpuPct, double MemMb, double DiskKbps)> Procs { get; set; }
+            = new List<(string Name, double CpuPct, double MemMb, double DiskKbps)>();
+    }
+
+    public class PerfTop
+    {
+        public string Name { get; set; }
+        public double AvgPct { get; set; }
+        public double MaxPct { get; set; }
+        public double AvgMb { get; set; }
+        public double MaxMb { get; set; }
+        public double AvgKbps { get; set; }
+        public double MaxKbps { get; set; }
+    }
+
+    public class PerfSummary
+    {
+        public double Seconds { get; set; }
+        public double CpuAvgPct { get; set; }
+        public double CpuMaxPct { get; set; }
+        public double MemAvgPct { get; set; }
+        public double? DiskBusyAvgPct { get; set; }
+        public List<PerfTop> TopCpu { get; set; }
+        public List<PerfTop> TopMemory { get; set; }
+        public List<PerfTop> TopDisk { get; set; }
+    }
+
+    /// <summary>
+    /// StuckJobs is -1 when the queue could not be read.
+    /// </summary>
+    public class PrinterInfo
+    {
+        public string Name { get; set; }
+        public string Driver { get; set; }
+        public string Port { get; set; }
+        public bool IsDefault { get; set; }
+        public bool IsShared { get; set; }
+        public string ShareName { get; set; }
+        public int Jobs { get; set; }
+        public int StuckJobs { get; set; } = -1;
+    }
+
+    /// <summary>
+    /// PresentUsbPorts is null when the ports could not be read and empty when none is plugged in;
+    /// ProblemDevices holds "name|PNPDeviceID".
+    /// </summary>
+    public class PrinterInputs
+    {
+        public List<PrinterInfo> Printers { get; set; } = new List<PrinterInfo>();
+        public List<string> PresentUsbPorts { get; set; }
+        public bool? SpoolerRunning { get; set; }
+        public int? UsbReconnects7d { get; set; }
+        public List<string> ProblemDevices { get; set; }
+    }
+
+    public class AdapterDns
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+        public bool Dhcp { get; set; }
+        public List<string> StaticServers { get; set; }
+    }
+
+    public class ProxySetting
+    {
+        public bool Enabled { get; set; }
+        public string Server { get; set; }
+        public string AutoConfigUrl { get; set; }
+    }
+
+    public class BrowserPolicy
+    {
+        public string Browser { get; set; }
+        public string Hive { get; set; }
+        public Dictionary<string, string> Values { get; set; } = new Dictionary<string, string>();
+        public List<string> StartupUrls { get; set; } = new List<string>();
+    }
+
+    /// <summary>
+    /// Each part stays null until its step reads it.
+    /// </summary>
+    public class TamperInputs
+    {
+        public List<AdapterDns> Adapters { get; set; }
+        public byte[] Hosts { get; set; }
+        public ProxySetting Proxy { get; set; }
+        public List<BrowserPolicy> Policies { get; set; }
+    }
 }

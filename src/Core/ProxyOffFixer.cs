@@ -129,7 +129,7 @@ namespace PCSolver.Core
             // 우리가 끈 뒤 그대로인지 본다. 그 사이 다시 바뀌었으면 덮어쓰지 않는다(원칙 3-3).
             bool pristine =
                 (enable != "1" || ops.GetRegistryDword(Hive, okey, "ProxyEnable", false).GetValueOrDefault() != 1) &&
-                (pac.Length == 0 || ops.GetRegistryKind(Hive, okey, "AutoConfigURL", false) == RegKind.None) &&
+                (pac.Length == 0 || ops.GetRegistryKind(Hive, okey, "AutoConfigURL", false) == RegKind.Missing) &&
                 (!flagChanged ||
                  (curFlags != null && curFlags.Length >= 12 && curFlags.Length <= MaxConnBytes && curFlags[8] == newFlagsByte));
             if (!pristine)

@@ -145,7 +145,7 @@ namespace PCSolver.Core
                 if (StartupApproved.IsDisabled(prev))
                     return FixHelp.Ok("이 시작 항목은 이미 꺼져 있습니다.");
             }
-            else if (kind != RegKind.None)
+            else if (kind != RegKind.Missing)
             {
                 return FixHelp.Fail("이 항목의 시작 설정을 읽지 못해 끄지 않았습니다.");
             }
@@ -279,7 +279,7 @@ namespace PCSolver.Core
             RegKind current = ops.GetRegistryKind(hive, key, name, false);
             // A missing value with no earlier value means the entry is already back to its
             // original state. With an earlier value, it is rewritten.
-            if (current == RegKind.None)
+            if (current == RegKind.Missing)
             {
                 if (!hadPrev)
                     return FixHelp.Ok("이미 원래대로 돌아와 있습니다.");

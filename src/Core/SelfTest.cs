@@ -267,7 +267,7 @@ namespace PCSolver.Core
                 // has 300 GB free of 500 GB, which is 60%, so it must stay at Info.
                 if (!free.Any(x => x.Severity == Severity.Caution && x.Id.EndsWith("D:", StringComparison.Ordinal)))
                     return "D: 가 주의로 나오지 않음";
-                if (free.Any(x => x.Severity != Severity.Info && x.Id.EndsWith("C:", StringComparison.Ordinal)))
+                if (free.Any(x => x.Severity != Severity.Ok && x.Id.EndsWith("C:", StringComparison.Ordinal)))
                     return "여유 있는 C: 가 경보로 나옴";
                 return null;
             });
@@ -474,7 +474,7 @@ namespace PCSolver.Core
                 var any = none.FirstOrDefault(f => f.Id.StartsWith("health:bsod:", StringComparison.Ordinal));
                 if (any != null) return "덤프도 기록도 없는데 블루스크린 줄이 나옴: " + any.Id;
                 var ok = none.FirstOrDefault(f => f.Id == "health:bugcheck");
-                if (ok != null && ok.Severity != Severity.Info)
+                if (ok != null && ok.Severity != Severity.Ok)
                     return "블루스크린 없음 줄이 경보로 나옴: " + ok.Title;
                 return null;
             });
@@ -515,7 +515,7 @@ namespace PCSolver.Core
                 findings.AddRange(AdwareJudge.Judge(clean.Adware, rules));
                 findings.AddRange(PrinterJudge.Judge(clean.Printer));
                 findings.AddRange(HealthJudge.Judge(clean.Health));
-                var bad = findings.FirstOrDefault(f => f.Severity != Severity.Info);
+                var bad = findings.FirstOrDefault(f => f.Severity != Severity.Ok);
                 if (bad != null) return "멀쩡한 입력에서 경보: " + bad.Id;
                 return null;
             });
@@ -727,7 +727,7 @@ namespace PCSolver.Core
                     return "꺼짐이 주의가 아님";
                 var need = BackupJudge.Judge(new BackupStatus { RestoreOn = true, RestoreNeedsAdmin = true },
                     DateTime.UtcNow).FirstOrDefault();
-                if (need == null || need.Severity != Severity.Info || !need.Detail.Contains("권한 필요"))
+                if (need == null || need.Severity != Severity.Ok || !need.Detail.Contains("권한 필요"))
                     return "권한 없음이 「권한 필요」 로 안 보임";
                 return null;
             });
@@ -753,7 +753,7 @@ namespace PCSolver.Core
                     new DriveSpace { Letter = "C:", TotalBytes = 256L << 30, FreeBytes = 100L << 30 }
                 }).FirstOrDefault();
                 // With plenty of free space, the judge still returns one line, at Info level.
-                if (fine == null || fine.Severity != Severity.Info) return "여유가 넉넉한데 주의";
+                if (fine == null || fine.Severity != Severity.Ok) return "여유가 넉넉한데 주의";
                 return null;
             });
 
@@ -1402,7 +1402,7 @@ namespace PCSolver.Core
                 // The arguments are decided only by the truth table below. The last flag is the
                 // user's "no" to elevation, and the third marks an instance that was already
                 // relaunched.
-                if (Elevation.Decide(true, false, false, false) != ElevationAction.Proceed) return "관리자인데 그대로 돌지 않음";
+                if (Elevation.Decide(true, false, false, false) != ElevationAction.RunAsIs) return "관리자인데 그대로 돌지 않음";
                 if (Elevation.Decide(false, false, false, false) != ElevationAction.Relaunch) return "관리자가 아닌데 다시 띄우지 않음";
                 if (Elevation.Decide(false, false, false, true) != ElevationAction.ContinueCheckOnly) return "「아니요」 인데 점검만이 아님";
                 if (Elevation.Decide(false, false, true, false) != ElevationAction.ContinueCheckOnly) return "다시 띄운 쪽이 또 띄우려 함";

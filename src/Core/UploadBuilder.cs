@@ -119,9 +119,9 @@ namespace PCSolver.Core
         // 사용자 폴더를 닦습니다.
         internal static string AdNameFor(Finding f)
         {
-            // Only Startup findings whose severity is not Ok carry this name. Every other finding
+            // Only Adware findings whose severity is not Ok carry this name. Every other finding
             // sends null.
-            if (f.Category != Category.Startup || f.Severity == Severity.Ok ||
+            if (f.Category != Category.Adware || f.Severity == Severity.Ok ||
                 f.Data == null) return null;
             string noExt;
             if (!f.Data.TryGetValue("adName", out noExt) || string.IsNullOrWhiteSpace(noExt)) return null;

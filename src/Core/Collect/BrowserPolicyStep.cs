@@ -27,14 +27,14 @@ public sealed class BrowserPolicyStep : ICollectStep
                     if (v != null) pol.Values[name] = v.Value.ToString();
                 }
                 var startupKey = root + @"\RestoreOnStartupURLs";
-                foreach (var name in ops.GetRegistryValueNames(hive, startupKey))
+                foreach (var name in ops.GetRegistryValueNames(hive, startupKey, false))
                 {
-                    var kind = ops.GetRegistryKind(hive, startupKey, name);
+                    var kind = ops.GetRegistryKind(hive, startupKey, name, false);
                     // Only string entries are read from the startup URL list; other kinds are
                     // skipped, and blank URLs are dropped.
                     if (kind is RegKind.String or RegKind.ExpandString)
                     {
-                        var url = ops.GetRegistryString(hive, startupKey, name) ?? throw new System.InvalidOperationException("시작 주소 목록을 읽지 못함");
+                        var url = ops.GetRegistryString(hive, startupKey, name, false) ?? throw new System.InvalidOperationException("시작 주소 목록을 읽지 못함");
                         if (!string.IsNullOrWhiteSpace(url)) pol.StartupUrls.Add(url);
                     }
                 }

@@ -443,4 +443,17 @@ namespace PCSolver.Core
             catch (Exception) { return ""; }
         }
     }
+
+    internal static class TamperHelp
+    {
+        /// <summary>
+        /// The SID of the account whose HKCU is touched: the given lookup, else the current user.
+        /// A lookup that throws or gives null yields "", which every caller treats as unknown.
+        /// </summary>
+        public static string Sid(Func<string> currentSid)
+        {
+            try { return (currentSid ?? FixHelp.CurrentUserSid)() ?? ""; }
+            catch (Exception) { return ""; }
+        }
+    }
 }

@@ -57,8 +57,7 @@ namespace PCSolver.Core
         /// </summary>
         private string SafeSid()
         {
-            try { return _currentSid() ?? ""; }
-            catch (Exception) { return ""; }
+            return TamperHelp.Sid(_currentSid);
         }
 
         public FixResult Apply(Finding f, ISystemOps ops, out UndoRecord undo)

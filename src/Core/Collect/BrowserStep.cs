@@ -17,14 +17,14 @@ namespace PCSolver.Core.Collect
     /// </summary>
     public sealed class BrowserStep : ICollectStep
     {
-        private sealed class BrowserDef
+        internal sealed class BrowserDef
         {
             public string   Display;
             public string   DataRelative;   // LOCALAPPDATA 아래
             public string   PolicyKey;      // LocalMachine 아래
         }
 
-        private static readonly BrowserDef[] Browsers = {
+        internal static readonly BrowserDef[] Browsers = {
             new BrowserDef { Display = "크롬", DataRelative = @"Google\Chrome\User Data",     PolicyKey = @"SOFTWARE\Policies\Google\Chrome" },
             new BrowserDef { Display = "엣지", DataRelative = @"Microsoft\Edge\User Data",     PolicyKey = @"SOFTWARE\Policies\Microsoft\Edge" },
             new BrowserDef { Display = "웨일", DataRelative = @"Naver\Naver Whale\User Data",  PolicyKey = @"SOFTWARE\Policies\Naver\Whale" },

@@ -373,12 +373,12 @@ namespace PCSolver.Core
 
             // The separator is required so a sibling such as "PCSolver2" does not pass as inside
             // "PCSolver"; a sub that resolves to the root itself also fails.
-            if (!path.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase))
+            if (!path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 throw new ArgumentException("자료 폴더 안의 이름이 아닙니다.", nameof(sub));
             // Both the name check and the resolved-path check are needed; either alone misses some
             // spelling that lands on the undo folder.
             if (IsUndoName(sub) || string.Equals(path, undo, StringComparison.OrdinalIgnoreCase)
-                || path.StartsWith(undo + "\\", StringComparison.OrdinalIgnoreCase))
+                || path.StartsWith(undo + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 throw new ArgumentException("이 폴더는 관리자만 쓰는 폴더로만 만들 수 있습니다.", nameof(sub));
 
             // EnsureRoot also refuses elevated callers, so Ensure can only be used from a

@@ -1,0 +1,61 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace PCSolver.Core
+{
+    /// <summary>
+    /// 서버에 올리기를 기다리는 점검 결과 — 고친 결과(FixReportStore)와 같은 대기함 폴더에 남긴다.
+    /// </summary>
+    public static class PendingStore
+    {
+        private const string SubFolder = "pending";
+
+        /// <summary>점검 결과 하나를 대기함 폴더에 새 파일로 남기고 그 위치를 돌려준다</summary>
+        public static string Save(ScanResult r)
+        {
+            if (r == null) throw new ArgumentNullException("r");
+            string dir = DataDir.EnsureData(SubFolder);
+            string stem = Kst.FileStamp(r.AtKst);
+            string path = Path.Combine(dir, stem + ".json");
+            // 같은 초에 남긴 점검이 있으면 -2, -3 … 을 붙여 덮어쓰지 않는다.
+            for (int n = 2; File.Exists(path); n++) path = Path.Combine(dir, stem + "-" + n + ".json");
+            // .tmp 에 다 쓴 뒤 옮겨서, 대기함을 읽는 쪽이 반쯤 쓴 .json 을 보지 않게 한다.
+            string tmp = path + ".tmp";
+            Json.WriteFile(tmp, r, false);
+            File.Move(tmp, path);
+            return path;
+        }
+
+        /// <summary>대기함에 남은 점검 결과 파일들(고친 결과 파일은 빼고, 이름 순)</summary>
+        public static List<string> List()
+        {
+            string dir = DataDir.EnsureData(SubFolder);
+            return Uploader.ListQueue(dir).Where(f => !f.IsFix).Select(f => f.Path).ToList();
+        }
+
+        /// <summary>
+        /// Save 가 남긴 그 파일을 새 내용으로 다시 쓴다. 파일이 이미 대기함을 떠났으면(올렸거나 치움)
+        /// 새로 만들지 않고 false.
+        /// </summary>
+        public static bool Overwrite(string path, ScanResult r)
+        {
+            if (r == null) throw new ArgumentNullException("r");
+            if (!File.Exists(path)) return false;
+            string tmp = path + ".tmp";
+            Json.WriteFile(tmp, r, false);
+            try
+            {
+                // Replace 는 대상이 없으면 실패한다 — 그사이 올라가 옮겨진 파일을 되살리지 않는다.
+                File.Replace(tmp, path, null);
+                return true;
+            }
+            catch (FileNotFoundException)
+            {
+                File.Delete(tmp);
+                return false;
+            }
+        }
+    }
+}

@@ -124,7 +124,7 @@ namespace PCSolver.Core
 
                 string root;
                 // The trailing backslash stops C:\Temp from matching C:\TempFiles\x.exe.
-                try { root = Path.GetFullPath(p.Key).TrimEnd('\\') + "\\"; }
+                try { root = Path.GetFullPath(p.Key).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; }
                 catch (Exception) { continue; }
 
                 // First match wins, so order of places matters when folders nest.

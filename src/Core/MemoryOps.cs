@@ -35,7 +35,7 @@ namespace PCSolver.Core
         /// <summary>hosts 파일 내용. null 이면 읽지 못하는 파일.</summary>
         public byte[] Hosts { get; set; }
         public List<AdapterDns> Adapters { get; } = new List<AdapterDns>();
-        /// <summary>RunProcess 대신 답하는 것 (파일, 인수). 없으면 실행하지 못한 것으로 답한다.</summary>
+        /// <summary>RunProcess 대신 답하는 것 (파일, 인수). 없으면 프로그램이 돌고 0 으로 끝난 것으로 답한다.</summary>
         public Func<string, string, ProcResult> ProcHandler { get; set; }
 
         private readonly HashSet<string> _failing = new HashSet<string>(StringComparer.Ordinal);
@@ -158,7 +158,8 @@ namespace PCSolver.Core
 
         public ProcResult RunProcess(string file, string args, int timeoutMs)
         {
-            if (Failing("RunProcess") || ProcHandler == null) return new ProcResult { Started = false };
+            if (Failing("RunProcess")) return new ProcResult { Started = false };
+            if (ProcHandler == null) return new ProcResult { Started = true, ExitCode = 0 };
             return ProcHandler(file, args) ?? new ProcResult { Started = false };
         }
 

@@ -145,7 +145,7 @@ namespace PCSolver.Core
                 // GetTempPath ends with a backslash but GetDirectoryName does not, so the trailing
                 // slash is trimmed before the two are compared. Without the trim this guard would
                 // always refuse and the folder would never be deleted.
-                string expectParent = Path.GetTempPath().TrimEnd('\\');
+                string expectParent = Path.GetTempPath().TrimEnd(Path.DirectorySeparatorChar);
                 // The delete only goes ahead when the folder sits directly under the temp path and
                 // its name starts with WorkPrefix. A wrong value in work can then never remove
                 // anything outside this self-test's own folder.
@@ -866,8 +866,8 @@ namespace PCSolver.Core
                 {
                     string kind = plan[j].Finding.FixKind;
                     if (!results[j].Ok) return kind + " 실패: " + results[j].Message;
-                    // defender-scan gets no verify or undo check. It is skipped here even though
-                    // this plan does not contain one.
+                    // defender-scan gets no verify or undo check: the adware judge always adds it
+                    // to a plan that has adware findings.
                     if (kind == "defender-scan") continue; // 확인 안내에 붙는 일 — 되돌릴 것도 없다
                     if (!results[j].Verified)
                         return kind + " 이(가) 다시 점검에서 확인되지 않음: " + results[j].Message;

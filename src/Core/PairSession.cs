@@ -20,8 +20,6 @@ namespace PCSolver.Core
         /// <param name="pendingDir">대기함 폴더 — 쓸 때마다 묻는다.</param>
         public PairSession(ServerClient client, Func<string> pendingDir)
         {
-            if (client == null) throw new ArgumentNullException("client");
-            if (pendingDir == null) throw new ArgumentNullException("pendingDir");
             _client = client;
             _pendingDir = pendingDir;
         }

@@ -61,6 +61,32 @@ namespace PCSolver.Tests
             }
         }
 
+        [Fact]
+        public void RegistryStepsFeedTheDefaultJudgesThroughTheScan()
+        {
+            string tag = "PCSolverTest" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string runName = "Wajam " + tag, program = "Superfish " + tag;   // names in the embedded list
+            string key = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + tag;
+            var ops = new WinOps();
+            try
+            {
+                Assert.True(ops.SetRegistryString("HKCU", RunEntryOffFixer.RunKey, runName, @"C:\Users\x\AppData\Roaming\w\w.exe", false));
+                Assert.True(ops.SetRegistryString("HKCU", key, "DisplayName", program, false));
+                Assert.True(ops.SetRegistryString("HKCU", key, "UninstallString", @"C:\x\uninst.exe", false));
+
+                var r = Scan.Run(new ICollectStep[] { new StartupStep(), new ProgramStep() }, null, System.Threading.CancellationToken.None);
+                Assert.Empty(r.CollectorErrors);
+                Assert.Contains(r.Findings, f => f.FixKind == "run-entry-off" && f.Severity == Severity.Danger && f.Data["name"] == runName);
+                Assert.Contains(r.Findings, f => f.FixKind == "uninstall" && f.Title.Contains(program) && f.Data["hive"] == "HKCU");
+                Assert.Contains(r.Findings, f => f.Id == "adware:defender");
+            }
+            finally
+            {
+                ops.DeleteRegistryValue("HKCU", RunEntryOffFixer.RunKey, runName, false);
+                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(key, false);
+            }
+        }
+
         static BugCheckRecord Bug(uint code) =>
             new BugCheckRecord { AtUtc = DateTime.UtcNow.AddDays(-2), Code = code, Params = new ulong[] { 1, 2, 3, 4 } };
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using PCSolver.Core;
 using PcServer;
@@ -19,14 +18,14 @@ namespace PCSolver.Tests
     {
         readonly string _work = Path.Combine(Path.GetTempPath(), "pcsolver-server-" + Guid.NewGuid().ToString("N"));
         readonly string _oldRoot = DataDir.Root;
-        readonly bool? _oldElevated = (bool?)Prop("ElevatedOverride").GetValue(null);
+        readonly bool? _oldElevated = DataDir.ElevatedOverride;
         readonly StandInServer _srv;
 
         public ServerTests()
         {
-            // Not elevated, so the data folder is Root's; both setters are internal to PCSolver.
-            Prop("ElevatedOverride").SetValue(null, (bool?)false);
-            Prop("Root").SetValue(null, Path.Combine(_work, "data"));
+            // Not elevated, so the data folder is Root's.
+            DataDir.ElevatedOverride = false;
+            DataDir.Root = Path.Combine(_work, "data");
             _srv = new StandInServer(new StandInOptions
             {
                 CustomerName = "예시 식당", TechName = "예시기사", ReportDir = Path.Combine(_work, "reports"),
@@ -37,13 +36,10 @@ namespace PCSolver.Tests
         public void Dispose()
         {
             _srv.Dispose();
-            Prop("Root").SetValue(null, _oldRoot);
-            Prop("ElevatedOverride").SetValue(null, _oldElevated);
+            DataDir.Root = _oldRoot;
+            DataDir.ElevatedOverride = _oldElevated;
             try { Directory.Delete(_work, true); } catch (Exception) { }
         }
-
-        static PropertyInfo Prop(string name) =>
-            typeof(DataDir).GetProperty(name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
 
         static string Pending => DataDir.Sub("pending");
 
@@ -204,6 +200,46 @@ namespace PCSolver.Tests
             Assert.Equal(2, PendingStore.List().Count);
             Assert.True(s.IsPaired);
             Assert.Equal(401, s.AskDiagnosis("any").Status);
+        }
+
+        [Fact]
+        public void AdNamesComeFromTheServerWithoutShortOrSecurityNames()
+        {
+            Directory.CreateDirectory(_work);
+            string names = Path.Combine(_work, "names.txt");
+            File.WriteAllLines(names, new[] { "예시광고툴", "ab", "Veraport20" });
+            using (var srv = new StandInServer(new StandInOptions { NamesFile = names }))
+            {
+                srv.Start();
+                var ctx = new ScanContext();
+                new PCSolver.Core.Collect.AdNamesStep(srv.BaseUrl).Run(ctx);
+                Assert.Equal(new[] { "예시광고툴" }, ctx.Adware.ExtraDangerNames);
+            }
+            // No server: the step fails, so the scan reports it as not looked at.
+            Assert.ThrowsAny<Exception>(() => new PCSolver.Core.Collect.AdNamesStep("http://127.0.0.1:" + StandInServer.FreePort()).Run(new ScanContext()));
+        }
+
+        sealed class BusyPc : IPerfSource
+        {
+            public PerfSample Sample() => new PerfSample { CpuPct = 90, MemPct = 40, Procs = { ("예시무거운프로그램", 80, 100, 0) } };
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task SlownessMeasuredAfterTheScanRewritesTheWaitingScan()
+        {
+            var r = Scan();
+            string path = PendingStore.Save(r);
+            var run = PerfRun.Start(new BusyPc(), TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(1), null, _ => { });
+            PerfJudge.Attach(r, await run.Measure);
+            Assert.True(PendingStore.Overwrite(path, r));
+            var saved = Json.Deserialize<ScanResult>(File.ReadAllText(path));
+            Assert.Contains(saved.Findings, f => f.Id == "perf:cpu" && f.Title.Contains("예시무거운프로그램"));
+            Assert.Equal(90, saved.Perf.CpuAvgPct);
+
+            // Once the scan has left the queue, the late result is not written back.
+            Paired().SendPending(CancellationToken.None, null);
+            Assert.False(PendingStore.Overwrite(path, r));
+            Assert.False(File.Exists(path));
         }
 
         static bool Until(Func<bool> done)

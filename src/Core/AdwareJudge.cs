@@ -559,7 +559,7 @@ namespace PCSolver.Core
         // ---------- 규칙 문자열 ----------
 
         // 공백 제거 + 소문자(이름에만 공백을 붙여 넘기는 회피 대비). 난독화는 못 막는다(이름 목록의 한계).
-        private static string Norm(string s)
+        internal static string Norm(string s)
         {
             // Example: "Ad Ware" and "adware" both become "adware", so inserted spaces do not
             // avoid a match.

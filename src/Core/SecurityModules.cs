@@ -25,7 +25,7 @@ namespace PCSolver.Core
             if (texts == null) return null;
             foreach (var t in texts)
             {
-                var n = Norm(t);
+                var n = AdwareJudge.Norm(t);
                 if (n.Length == 0) continue;
                 foreach (var w in Words)
                     if (n.Contains(w)) return w;
@@ -45,20 +45,10 @@ namespace PCSolver.Core
                         throw new InvalidOperationException("내장 목록 " + ResourceName + " 이 비어 있음");
                     var words = new HashSet<string>(StringComparer.Ordinal);
                     // 두 글자 이하는 아무 이름에나 걸리므로 버린다.
-                    foreach (var w in list.Words) { var n = Norm(w); if (n.Length >= 3) words.Add(n); }
+                    foreach (var w in list.Words) { var n = AdwareJudge.Norm(w); if (n.Length >= 3) words.Add(n); }
                     return words;
                 }
             }
-        }
-
-        // 공백을 빼고 소문자로 — "TouchEn nxKey" 와 "touchen" 이 맞게.
-        private static string Norm(string s)
-        {
-            if (string.IsNullOrEmpty(s)) return "";
-            var b = new StringBuilder(s.Length);
-            foreach (var c in s)
-                if (!char.IsWhiteSpace(c)) b.Append(char.ToLowerInvariant(c));
-            return b.ToString();
         }
 
         private sealed class WordList

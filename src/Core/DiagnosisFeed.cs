@@ -104,8 +104,13 @@ namespace PCSolver.Core
         public static string Save(FixReport r)
         {
             if (r == null) throw new ArgumentNullException("r");
+            return SaveNew(FilePrefix + Kst.FileStamp(r.AtKst), r);
+        }
+
+        /// <summary>대기함 폴더에 stem 이름으로 새 파일을 남긴다 — 점검 결과(PendingStore)도 이 길로 남긴다</summary>
+        internal static string SaveNew(string stem, object r)
+        {
             string dir = DataDir.EnsureData(SubFolder);
-            string stem = FilePrefix + Kst.FileStamp(r.AtKst);
             string path = Path.Combine(dir, stem + ".json");
             // Never overwrites a file: a name that is already taken gets -2, -3 and so on added,
             // e.g. fix-STAMP-2.json.

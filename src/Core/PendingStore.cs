@@ -16,16 +16,8 @@ namespace PCSolver.Core
         public static string Save(ScanResult r)
         {
             if (r == null) throw new ArgumentNullException("r");
-            string dir = DataDir.EnsureData(SubFolder);
-            string stem = Kst.FileStamp(r.AtKst);
-            string path = Path.Combine(dir, stem + ".json");
-            // 같은 초에 남긴 점검이 있으면 -2, -3 … 을 붙여 덮어쓰지 않는다.
-            for (int n = 2; File.Exists(path); n++) path = Path.Combine(dir, stem + "-" + n + ".json");
-            // .tmp 에 다 쓴 뒤 옮겨서, 대기함을 읽는 쪽이 반쯤 쓴 .json 을 보지 않게 한다.
-            string tmp = path + ".tmp";
-            Json.WriteFile(tmp, r, false);
-            File.Move(tmp, path);
-            return path;
+            // 고친 결과와 같은 길 — 같은 초면 -2, -3 … 을 붙이고, .tmp 에 다 쓴 뒤 옮긴다.
+            return FixReportStore.SaveNew(Kst.FileStamp(r.AtKst), r);
         }
 
         /// <summary>대기함에 남은 점검 결과 파일들(고친 결과 파일은 빼고, 이름 순)</summary>

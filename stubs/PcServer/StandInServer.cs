@@ -157,6 +157,17 @@ namespace PcServer
 
         private static object Error(string text) { return new { error = text }; }
 
+        // The scan a diagnosis or feedback call names, if this pairing uploaded it.
+        private bool FindScan(JObject j, string token, out Scan s, out object answer)
+        {
+            string scanId = Str(j, "scanId");
+            answer = null;
+            if (scanId != null && _scans.TryGetValue(scanId, out s) && s.Token == token) return true;
+            s = null;
+            answer = Error("이 점검을 찾지 못했습니다");
+            return false;
+        }
+
         private int Handle(HttpListenerRequest req, out object answer)
         {
             string path = req.Url.AbsolutePath;
@@ -357,12 +368,7 @@ namespace PcServer
         private int Diagnosis(JObject j, string token, out object answer)
         {
             Scan s;
-            string scanId = Str(j, "scanId");
-            if (scanId == null || !_scans.TryGetValue(scanId, out s) || s.Token != token)
-            {
-                answer = Error("이 점검을 찾지 못했습니다");
-                return 404;
-            }
+            if (!FindScan(j, token, out s, out answer)) return 404;
             s.Asks++;
             if (s.Asks == 1)
             {
@@ -428,12 +434,7 @@ namespace PcServer
         private int Feedback(JObject j, string token, out object answer)
         {
             Scan s;
-            string scanId = Str(j, "scanId");
-            if (scanId == null || !_scans.TryGetValue(scanId, out s) || s.Token != token)
-            {
-                answer = Error("이 점검을 찾지 못했습니다");
-                return 404;
-            }
+            if (!FindScan(j, token, out s, out answer)) return 404;
             JToken choice = j["choice"];
             string other = Str(j, "otherText") ?? "";
             bool clear = choice == null || choice.Type == JTokenType.Null;

@@ -10,7 +10,7 @@ namespace PCSolver.Core
     /// (문자열은 Registry, 그중 REG_EXPAND_SZ 는 ExpandStrings 에도). Fail(메서드 이름) 을 걸면
     /// 그 연산은 실패 값(false · null · -1 · 빈 목록)을 돌려준다.
     /// </summary>
-    public sealed class MemoryOps : ISystemOps
+    public sealed class MemoryOps : ISystemOps, ICancelAware
     {
         /// <summary>가짜 프린터 한 대.</summary>
         public sealed class MemPrinter
@@ -37,6 +37,9 @@ namespace PCSolver.Core
         public List<AdapterDns> Adapters { get; } = new List<AdapterDns>();
         /// <summary>RunProcess 대신 답하는 것 (파일, 인수). 없으면 프로그램이 돌고 0 으로 끝난 것으로 답한다.</summary>
         public Func<string, string, ProcResult> ProcHandler { get; set; }
+
+        /// <summary>FixRunner 가 넘겨 주는 취소 신호 — 서비스 멈춤을 기다리는 동안 본다(WinOps 처럼).</summary>
+        public System.Threading.CancellationToken Cancel { get; set; }
 
         private readonly HashSet<string> _failing = new HashSet<string>(StringComparer.Ordinal);
 
@@ -231,6 +234,7 @@ namespace PCSolver.Core
         {
             if (Failing("StopService") || name == null || !Services.ContainsKey(name)) return false;
             Services[name] = false;
+            Cancel.ThrowIfCancellationRequested();
             return true;
         }
 

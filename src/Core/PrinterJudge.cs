@@ -41,11 +41,14 @@ namespace PCSolver.Core
                 if (o != null) originalOf[x] = o;
             }
 
+            // 꽂힌 USB 자리를 못 읽었으면 어느 쪽이 인쇄되는지 몰라 자리도 사본도 판정하지 않는다.
             if (p.PresentUsbPorts != null)
+            {
                 JudgePorts(printers, originalOf, p.PresentUsbPorts, list);
-            foreach (var x in printers)
-                if (originalOf.TryGetValue(x, out var original))
-                    list.Add(CopyRow(x, original, IsLive(x.Port, p.PresentUsbPorts)));
+                foreach (var x in printers)
+                    if (originalOf.TryGetValue(x, out var original))
+                        list.Add(CopyRow(x, original, IsLive(x.Port, p.PresentUsbPorts)));
+            }
             JudgeSpool(printers, p.SpoolerRunning, list);
             JudgeDevices(p.ProblemDevices, list);
             if (p.UsbReconnects7d >= ReconnectLimit)

@@ -132,6 +132,27 @@ namespace PCSolver.Tests
             Assert.True(ops.Services["Spooler"]);
         }
 
+        /// <summary>Presses 멈추기 as the runner announces the next fix, after its own check for a cancel.</summary>
+        sealed class CancelOnStart : IProgress<(int, int, string)>
+        {
+            public readonly CancellationTokenSource Cts = new CancellationTokenSource();
+            public void Report((int, int, string) value) => Cts.Cancel();
+        }
+
+        [Fact]
+        public void ACancelWhileTheSpoolerStopsLeavesItRunning()
+        {
+            var ops = World();
+            var cancel = new CancelOnStart();
+            var spool = PrinterRows().Where(f => f.FixKind == "spool-clear");
+            var result = Runner(ops, PrinterRows).Run(FixPlan.Build(spool), cancel, cancel.Cts.Token).Single();
+
+            Assert.False(result.Ok);
+            Assert.Contains("취소", result.Message);
+            Assert.True(ops.Services["Spooler"]);
+            Assert.Equal(3, ops.SpoolFiles);
+        }
+
         [Fact]
         public void ChangesSinceJudgingOrSinceTheFixAreLeftAlone()
         {

@@ -89,13 +89,14 @@ namespace PCSolver.Tests
             one.Printers.Add(Prn("가", "USB001"));
             Assert.Equal("USB004,USB003", PrinterJudge.Judge(one).Single(f => f.FixKind == "printer-port").Data["candidates"]);
 
-            // Nothing plugged in: power/cable advice only; ports unread: no port row at all.
+            // Nothing plugged in: power/cable advice only; ports unread: no port row and no copy to delete.
             var none = Ports();
-            none.Printers.Add(Prn("가", "USB001"));
-            var advice = PrinterJudge.Judge(none).Single(f => f.Id == "prn-port:가");
+            none.Printers.AddRange(new[] { Prn("가", "USB001"), Prn("가 (사본 1)", "USB002") });
+            var advice = PrinterJudge.Judge(none).Single(f => f.Id.StartsWith("prn-port:", StringComparison.Ordinal));
             Assert.True(advice.FixKind == null && advice.Severity == Severity.Caution && advice.Title.Contains("전원·케이블"));
             none.PresentUsbPorts = null;
-            Assert.DoesNotContain(PrinterJudge.Judge(none), f => f.Id.StartsWith("prn-port:", StringComparison.Ordinal));
+            Assert.DoesNotContain(PrinterJudge.Judge(none),
+                f => f.Id.StartsWith("prn-port:", StringComparison.Ordinal) || f.FixKind == "printer-copy-delete");
         }
 
         [Fact]

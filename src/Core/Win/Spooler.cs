@@ -154,8 +154,10 @@ namespace PCSolver.Core.Win
                 using (var sc = new ServiceController(name))
                 {
                     if (sc.Status == ServiceControllerStatus.Running) return true;
-                    // The start command is sent before any wait, so a cancel only stops the
-                    // waiting: a stopped service is never left stopped because of it.
+                    // A stop still under way (a cancelled or slow stop) must end before a start is taken.
+                    if (sc.Status == ServiceControllerStatus.StopPending) WaitFor(sc, ServiceControllerStatus.Stopped, timeoutMs);
+                    // Past that, the start command is sent before any wait, so a cancel only stops
+                    // the waiting: a stopped service is never left stopped because of it.
                     if (sc.Status != ServiceControllerStatus.StartPending) sc.Start();
                     return WaitFor(sc, ServiceControllerStatus.Running, timeoutMs);
                 }

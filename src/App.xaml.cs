@@ -11,7 +11,7 @@ namespace PCSolver;
 public partial class App : Application
 {
     // 서버 주소. 기본값은 정해 둔 서버이고, --server <주소>로 바꿀 수 있다.
-    public static string ServerUrl { get; private set; } = "https://pc.example";
+    public static string ServerUrl { get; private set; } = ServerAddress.Default;
 
     /// <summary>
     /// True when running without administrator rights, whether by choice, after a relaunch, or

@@ -1,7 +1,7 @@
 // Stands in for PCSolver's server, which is not in the repository (shared/SERVER.md): it answers
-// every call the program makes, on http://127.0.0.1:PORT/, and does the work of each call on what
-// it is sent. The AI service behind the real server is not rebuilt: a diagnosis is made from the
-// uploaded scan's own findings.
+// every call the program makes, on http://127.0.0.1:PORT/ and http://localhost:PORT/, and does the
+// work of each call on what it is sent. The AI service behind the real server is not rebuilt: a
+// diagnosis is made from the uploaded scan's own findings.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -100,6 +100,7 @@ namespace PcServer
             Port = _o.Port > 0 ? _o.Port : FreePort();
             _listener = new HttpListener();
             _listener.Prefixes.Add(BaseUrl + "/");
+            _listener.Prefixes.Add("http://localhost:" + Port.ToString(CultureInfo.InvariantCulture) + "/");
             _listener.Start();
             var t = new Thread(Loop) { IsBackground = true, Name = "PcServer" };
             t.Start(_listener);

@@ -64,7 +64,8 @@ namespace PCSolver.Tests
         [Fact]
         public void PairsWithAGoodCodeOnceAndRefusesOthers()
         {
-            var s = new PairSession(new ServerClient(new HttpTransport(_srv.BaseUrl)), () => Pending);
+            // Through localhost, which ServerAddress.Resolve takes as well as 127.0.0.1.
+            var s = new PairSession(new ServerClient(new HttpTransport(_srv.BaseUrl.Replace("127.0.0.1", "localhost"))), () => Pending);
             string code = _srv.FirstCode;
             PairResult ok = s.Connect(" " + code.Substring(0, 3) + "-" + code.Substring(3) + " ");
             Assert.True(ok.Ok, ok.Error);
@@ -77,7 +78,7 @@ namespace PCSolver.Tests
                 var other = new PairSession(new ServerClient(new HttpTransport(_srv.BaseUrl)), () => Pending);
                 PairResult r = other.Connect(bad);
                 Assert.False(r.Ok);
-                Assert.Contains("번호", r.Error);
+                Assert.Equal("번호가 맞지 않거나 이미 쓴 번호입니다 — 휴대폰에서 새 번호를 받아 주세요", r.Error);
                 Assert.False(other.IsPaired);
             }
         }

@@ -199,7 +199,7 @@ namespace PcServer
                 switch (path)
                 {
                     case "/api/upload/scan": return UploadScan(j, token, customer, out answer);
-                    case "/api/upload/fix-report": return UploadFix(j, token, out answer);
+                    case "/api/upload/fix-report": return UploadFix(j, token, customer, out answer);
                     case "/api/pc/diagnosis": return Diagnosis(j, token, out answer);
                     case "/api/pc/ai-feedback": return Feedback(j, token, out answer);
                 }
@@ -257,7 +257,8 @@ namespace PcServer
             return 200;
         }
 
-        // ── /api/upload/scan: keep the scan, match its fingerprint against the scans held ──
+        // ── /api/upload/scan: keep the scan (the customer's, whichever pairing sends it), match its
+        //    fingerprint against the scans of earlier pairings ──
         private int UploadScan(JObject j, string token, string customer, out object answer)
         {
             string id = Str(j, "ScanId");
@@ -267,9 +268,9 @@ namespace PcServer
                 return 400;
             }
             Scan held;
-            if (_scans.TryGetValue(id, out held) && held.Token != token)
+            if (_scans.TryGetValue(id, out held) && held.Customer != customer)
             {
-                answer = Error("이 점검은 다른 연결로 이미 받았습니다");
+                answer = Error("이 점검은 다른 고객으로 이미 받았습니다");
                 return 409;
             }
 
@@ -278,7 +279,7 @@ namespace PcServer
             var reasons = new List<string>();
             foreach (Scan s in _scanOrder)
             {
-                if (s.Id == id) continue;
+                if (s.Id == id || s.Token == token) continue;   // this pairing's own scans are not a last visit
                 List<string> why = SamePc(j["Fingerprint"] as JObject, s.Body["Fingerprint"] as JObject);
                 if (why.Count == 0) continue;
                 if (s.Customer == customer) { lastSame = s; reasons = why; }
@@ -335,9 +336,10 @@ namespace PcServer
                       .Select(t => ((string)t).Trim().ToUpperInvariant()));
         }
 
+        // A visit is a pairing: the fixes on all its scans, else the concerns of the scan named.
         private string VisitSummary(Scan s)
         {
-            int fixedCount = _fixes.Values.Where(f => f.ScanId == s.Id)
+            int fixedCount = _fixes.Values.Where(f => _scans[f.ScanId].Token == s.Token)
                 .SelectMany(f => (f.Body["Results"] as JArray ?? new JArray()).OfType<JObject>())
                 .Count(r => r["Ok"] != null && r["Ok"].Type == JTokenType.Boolean && (bool)r["Ok"]);
             if (fixedCount > 0) return "고친 것 " + fixedCount + "건";
@@ -345,8 +347,8 @@ namespace PcServer
             return "점검 · 볼 줄 " + concerns + "개";
         }
 
-        // ── /api/upload/fix-report: kept beside the scan it belongs to ──
-        private int UploadFix(JObject j, string token, out object answer)
+        // ── /api/upload/fix-report: kept beside the scan it belongs to, if that scan is this customer's ──
+        private int UploadFix(JObject j, string token, string customer, out object answer)
         {
             string id = Str(j, "ReportId"), scanId = Str(j, "ScanId");
             if (string.IsNullOrEmpty(id) || string.IsNullOrEmpty(scanId))
@@ -355,7 +357,7 @@ namespace PcServer
                 return 400;
             }
             Scan s;
-            if (!_scans.TryGetValue(scanId, out s) || s.Token != token)
+            if (!_scans.TryGetValue(scanId, out s) || s.Customer != customer)
             {
                 answer = Error("이 고친 결과가 붙을 점검을 받은 적이 없습니다");
                 return 404;

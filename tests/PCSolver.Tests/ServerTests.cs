@@ -61,6 +61,12 @@ namespace PCSolver.Tests
         static Finding Row(string id, Severity s, string fixKind = null) =>
             new Finding { Id = id, Category = Category.Adware, Severity = s, Title = "줄 " + id, Detail = "근거 " + id, FixKind = fixKind };
 
+        static string SaveFix(string scanId, string findingId) => FixReportStore.Save(new FixReport
+        {
+            ReportId = Guid.NewGuid().ToString(), ScanId = scanId, AtKst = Kst.Now(),
+            Results = { new FixReportRow { FindingId = findingId, FixKind = "run-entry-off", Ok = true } },
+        });
+
         [Fact]
         public void PairsWithAGoodCodeOnceAndRefusesOthers()
         {
@@ -84,16 +90,12 @@ namespace PCSolver.Tests
         }
 
         [Fact]
-        public void UploadsSavedScansAndFixReportsAndKnowsTheSamePc()
+        public void UploadsSavedScansAndFixReportsAndKnowsTheSamePcFromAnEarlierPairing()
         {
             PairSession s = Paired();
             ScanResult first = Scan(Row("a", Severity.Danger, "run-entry-off"));
             string firstFile = PendingStore.Save(first);
-            string fixFile = FixReportStore.Save(new FixReport
-            {
-                ReportId = Guid.NewGuid().ToString(), ScanId = first.ScanId, AtKst = Kst.Now(),
-                Results = { new FixReportRow { FindingId = "a", FixKind = "run-entry-off", Ok = true } },
-            });
+            string fixFile = SaveFix(first.ScanId, "a");
             Assert.Single(PendingStore.List());
 
             UploadSummary sum = s.SendPending(CancellationToken.None, null);
@@ -104,8 +106,10 @@ namespace PCSolver.Tests
             Assert.Null(ScreenState.MatchLine(s.LatestAnswer));   // first visit of this PC
             Assert.True(s.WasSent(first.ScanId));
 
-            // The measurement rewrites a saved file while it waits, not once it has gone.
+            // The recheck after the fix: the measurement rewrites its saved file while it waits, not
+            // once it has gone; this pairing's own first scan is not its last visit.
             ScanResult second = Scan(Row("b", Severity.Caution));
+            second.IsRecheck = true;
             string secondFile = PendingStore.Save(second);
             second.Findings.Add(Row("perf:cpu", Severity.Caution));
             Assert.True(PendingStore.Overwrite(secondFile, second));
@@ -113,8 +117,19 @@ namespace PCSolver.Tests
             Assert.Equal(1, s.SendPending(CancellationToken.None, null).Sent);
             Assert.False(PendingStore.Overwrite(secondFile, second));
             Assert.False(File.Exists(secondFile));
+            Assert.Null(ScreenState.MatchLine(s.LatestAnswer));
 
-            Assert.Equal("같은 PC 확인됨 — " + UploadTexts.LastVisit(Kst.Format(first.AtKst), "고친 것 1건"),
+            // Paired again for the same customer: the earlier pairing's scan sent again and a fix
+            // report for its recheck are taken, and the next scan names that pairing as the last
+            // visit, with the fixes on all its scans.
+            Assert.True(s.Connect(_srv.NewCode()).Ok);
+            PendingStore.Save(first);
+            SaveFix(second.ScanId, "b");
+            sum = s.SendPending(CancellationToken.None, null);
+            Assert.Equal((2, 0, 0), (sum.Sent, sum.Rejected, sum.Failed));
+            PendingStore.Save(Scan());
+            Assert.Equal(1, s.SendPending(CancellationToken.None, null).Sent);
+            Assert.Equal("같은 PC 확인됨 — " + UploadTexts.LastVisit(Kst.Format(second.AtKst), "고친 것 2건"),
                 ScreenState.MatchLine(s.LatestAnswer));
         }
 

@@ -38,10 +38,12 @@ namespace PcServer
     {
         private static readonly string Here = Path.GetDirectoryName(typeof(StandInServer).Assembly.Location);
         private static readonly TimeSpan Kst = TimeSpan.FromHours(9);
+        private static readonly TimeSpan CodeLife = TimeSpan.FromMinutes(10);   // what the pair window tells the user
 
         private readonly StandInOptions _o;
         private readonly object _gate = new object();
-        private readonly Dictionary<string, string> _codes = new Dictionary<string, string>(StringComparer.Ordinal);   // code → customer
+        private readonly Dictionary<string, (string Customer, DateTime Made)> _codes =   // code → customer, when made
+            new Dictionary<string, (string Customer, DateTime Made)>(StringComparer.Ordinal);
         private readonly Dictionary<string, string> _tokens = new Dictionary<string, string>(StringComparer.Ordinal);  // token → customer
         private readonly Dictionary<string, Scan> _scans = new Dictionary<string, Scan>(StringComparer.Ordinal);
         private readonly List<Scan> _scanOrder = new List<Scan>();
@@ -77,14 +79,14 @@ namespace PcServer
         public string ReportDir { get { return _o.ReportDir ?? Path.Combine(Here, "error_reports"); } }
         public int ErrorReportCount { get { lock (_gate) return _reports; } }
 
-        /// <summary>Adds a pairing code, good for one pairing, for the given customer (null = the options' customer).</summary>
+        /// <summary>Adds a pairing code, good for one pairing within 10 minutes, for the given customer (null = the options' customer).</summary>
         public string NewCode(string code = null, string customerName = null)
         {
             lock (_gate)
             {
                 while (code == null || _codes.ContainsKey(code))
                     code = _random.Next(0, 1000000).ToString("D6", CultureInfo.InvariantCulture);
-                _codes[code] = customerName ?? _o.CustomerName;
+                _codes[code] = (customerName ?? _o.CustomerName, DateTime.UtcNow);
                 return code;
             }
         }
@@ -235,7 +237,7 @@ namespace PcServer
             return DateTimeOffset.UtcNow.ToOffset(Kst).ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture);
         }
 
-        // ── /api/pair: a code is good for one pairing and gives a fresh token ──
+        // ── /api/pair: a code is good for one pairing within CodeLife and gives a fresh token ──
         private int Pair(JObject j, out object answer)
         {
             string code = Str(j, "code") ?? "";
@@ -243,12 +245,19 @@ namespace PcServer
             string customer;
             lock (_gate)
             {
-                if (!_codes.TryGetValue(code, out customer))
+                (string Customer, DateTime Made) held;
+                if (!_codes.TryGetValue(code, out held))
                 {
                     answer = Error("번호가 맞지 않거나 이미 쓴 번호입니다 — 휴대폰에서 새 번호를 받아 주세요");
                     return 404;
                 }
+                if (DateTime.UtcNow - held.Made > CodeLife)
+                {
+                    answer = Error("받은 지 10분이 지난 번호입니다 — 휴대폰에서 새 번호를 받아 주세요");
+                    return 404;
+                }
                 _codes.Remove(code);
+                customer = held.Customer;
                 string token = Guid.NewGuid().ToString("N");
                 _tokens[token] = customer;
                 answer = new { token = token, shopName = _o.ShopName, customerName = customer, techName = _o.TechName };

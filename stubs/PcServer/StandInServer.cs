@@ -435,7 +435,7 @@ namespace PcServer
             return new
             {
                 summary = summary,
-                confidence = "medium",
+                confidence = worst.Any(f => Weight(f) == 2) ? "high" : worst.Count > 0 ? "medium" : "low",
                 points = worst.Take(5).Select(f => new { text = Str(f, "Title"), seen = true }).ToList(),
                 candidates = candidates,
                 sources = new object[0],

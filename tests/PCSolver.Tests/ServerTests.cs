@@ -150,6 +150,7 @@ namespace PCSolver.Tests
             }
             AiPanelModel m = AiPanel.Build(d.View, rows, new HashSet<string>(), s.IsPaired);
             Assert.Same(rows[2], m.Candidates[0].FixFinding);   // most severe first, its [고치기]
+            Assert.Equal("high", d.View.Answer.Confidence);   // a danger row among the findings
 
             AiFeedbackResult sent = s.SendAiFeedback(scan.ScanId, "other", "전원 케이블");
             Assert.True(sent.Ok, sent.Error);

@@ -2,6 +2,7 @@
 // start of StandInServer.
 //   PcServer.exe [--port 8787] [--code 482913] [--shop NAME] [--customer NAME] [--tech NAME]
 //                [--names FILE] [--reports DIR]
+// Enter gives a new code for the --customer name; a name typed before Enter, one for that customer.
 using System;
 using System.Globalization;
 using System.Threading;
@@ -34,10 +35,13 @@ namespace PcServer
             Console.WriteLine("PcServer (stand-in) listening on " + server.BaseUrl + "/");
             Console.WriteLine("  program:       PCSolver.exe --server " + server.BaseUrl);
             Console.WriteLine("  error reports: PGERR_ENDPOINT=" + server.ErrorReportUrl + "  (kept in " + server.ReportDir + ")");
-            Console.WriteLine("연결 번호: " + server.FirstCode + "   (Enter = 새 번호, Ctrl+C = 끝)");
+            Console.WriteLine("연결 번호: " + server.FirstCode + "   (Enter = 새 번호, 고객 이름 + Enter = 그 고객의 새 번호, Ctrl+C = 끝)");
             string line;
             while ((line = Console.ReadLine()) != null)
-                Console.WriteLine("연결 번호: " + server.NewCode());
+            {
+                string name = line.Trim().Length > 0 ? line.Trim() : o.CustomerName;
+                Console.WriteLine("연결 번호: " + server.NewCode(null, name) + "   (고객: " + name + ")");
+            }
             // No console to read from: keep serving until the process is stopped.
             Thread.Sleep(Timeout.Infinite);
             return 0;

@@ -1,7 +1,7 @@
 // Stands in for PCSolver's server, which is not in the repository (shared/SERVER.md): it answers
-// every call the program makes, on http://127.0.0.1:PORT/, and does the work of each call on what
-// it is sent. The AI service behind the real server is not rebuilt: a diagnosis is made from the
-// uploaded scan's own findings.
+// every call the program makes, on http://127.0.0.1:PORT/ and http://localhost:PORT/, and does the
+// work of each call on what it is sent. The AI service behind the real server is not rebuilt: a
+// diagnosis is made from the uploaded scan's own findings.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -38,10 +38,12 @@ namespace PcServer
     {
         private static readonly string Here = Path.GetDirectoryName(typeof(StandInServer).Assembly.Location);
         private static readonly TimeSpan Kst = TimeSpan.FromHours(9);
+        private static readonly TimeSpan CodeLife = TimeSpan.FromMinutes(10);   // what the pair window tells the user
 
         private readonly StandInOptions _o;
         private readonly object _gate = new object();
-        private readonly Dictionary<string, string> _codes = new Dictionary<string, string>(StringComparer.Ordinal);   // code → customer
+        private readonly Dictionary<string, (string Customer, DateTime Made)> _codes =   // code → customer, when made
+            new Dictionary<string, (string Customer, DateTime Made)>(StringComparer.Ordinal);
         private readonly Dictionary<string, string> _tokens = new Dictionary<string, string>(StringComparer.Ordinal);  // token → customer
         private readonly Dictionary<string, Scan> _scans = new Dictionary<string, Scan>(StringComparer.Ordinal);
         private readonly List<Scan> _scanOrder = new List<Scan>();
@@ -77,14 +79,14 @@ namespace PcServer
         public string ReportDir { get { return _o.ReportDir ?? Path.Combine(Here, "error_reports"); } }
         public int ErrorReportCount { get { lock (_gate) return _reports; } }
 
-        /// <summary>Adds a pairing code, good for one pairing, for the given customer (null = the options' customer).</summary>
+        /// <summary>Adds a pairing code, good for one pairing within 10 minutes, for the given customer (null = the options' customer).</summary>
         public string NewCode(string code = null, string customerName = null)
         {
             lock (_gate)
             {
                 while (code == null || _codes.ContainsKey(code))
                     code = _random.Next(0, 1000000).ToString("D6", CultureInfo.InvariantCulture);
-                _codes[code] = customerName ?? _o.CustomerName;
+                _codes[code] = (customerName ?? _o.CustomerName, DateTime.UtcNow);
                 return code;
             }
         }
@@ -100,6 +102,7 @@ namespace PcServer
             Port = _o.Port > 0 ? _o.Port : FreePort();
             _listener = new HttpListener();
             _listener.Prefixes.Add(BaseUrl + "/");
+            _listener.Prefixes.Add("http://localhost:" + Port.ToString(CultureInfo.InvariantCulture) + "/");
             _listener.Start();
             var t = new Thread(Loop) { IsBackground = true, Name = "PcServer" };
             t.Start(_listener);
@@ -198,7 +201,7 @@ namespace PcServer
                 switch (path)
                 {
                     case "/api/upload/scan": return UploadScan(j, token, customer, out answer);
-                    case "/api/upload/fix-report": return UploadFix(j, token, out answer);
+                    case "/api/upload/fix-report": return UploadFix(j, token, customer, out answer);
                     case "/api/pc/diagnosis": return Diagnosis(j, token, out answer);
                     case "/api/pc/ai-feedback": return Feedback(j, token, out answer);
                 }
@@ -234,7 +237,7 @@ namespace PcServer
             return DateTimeOffset.UtcNow.ToOffset(Kst).ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture);
         }
 
-        // ── /api/pair: a code is good for one pairing and gives a fresh token ──
+        // ── /api/pair: a code is good for one pairing within CodeLife and gives a fresh token ──
         private int Pair(JObject j, out object answer)
         {
             string code = Str(j, "code") ?? "";
@@ -242,12 +245,19 @@ namespace PcServer
             string customer;
             lock (_gate)
             {
-                if (!_codes.TryGetValue(code, out customer))
+                (string Customer, DateTime Made) held;
+                if (!_codes.TryGetValue(code, out held))
                 {
                     answer = Error("번호가 맞지 않거나 이미 쓴 번호입니다 — 휴대폰에서 새 번호를 받아 주세요");
                     return 404;
                 }
+                if (DateTime.UtcNow - held.Made > CodeLife)
+                {
+                    answer = Error("받은 지 10분이 지난 번호입니다 — 휴대폰에서 새 번호를 받아 주세요");
+                    return 404;
+                }
                 _codes.Remove(code);
+                customer = held.Customer;
                 string token = Guid.NewGuid().ToString("N");
                 _tokens[token] = customer;
                 answer = new { token = token, shopName = _o.ShopName, customerName = customer, techName = _o.TechName };
@@ -256,7 +266,8 @@ namespace PcServer
             return 200;
         }
 
-        // ── /api/upload/scan: keep the scan, match its fingerprint against the scans held ──
+        // ── /api/upload/scan: keep the scan (the customer's, whichever pairing sends it), match its
+        //    fingerprint against the scans of earlier pairings ──
         private int UploadScan(JObject j, string token, string customer, out object answer)
         {
             string id = Str(j, "ScanId");
@@ -266,9 +277,9 @@ namespace PcServer
                 return 400;
             }
             Scan held;
-            if (_scans.TryGetValue(id, out held) && held.Token != token)
+            if (_scans.TryGetValue(id, out held) && held.Customer != customer)
             {
-                answer = Error("이 점검은 다른 연결로 이미 받았습니다");
+                answer = Error("이 점검은 다른 고객으로 이미 받았습니다");
                 return 409;
             }
 
@@ -277,7 +288,7 @@ namespace PcServer
             var reasons = new List<string>();
             foreach (Scan s in _scanOrder)
             {
-                if (s.Id == id) continue;
+                if (s.Id == id || s.Token == token) continue;   // this pairing's own scans are not a last visit
                 List<string> why = SamePc(j["Fingerprint"] as JObject, s.Body["Fingerprint"] as JObject);
                 if (why.Count == 0) continue;
                 if (s.Customer == customer) { lastSame = s; reasons = why; }
@@ -334,9 +345,10 @@ namespace PcServer
                       .Select(t => ((string)t).Trim().ToUpperInvariant()));
         }
 
+        // A visit is a pairing: the fixes on all its scans, else the concerns of the scan named.
         private string VisitSummary(Scan s)
         {
-            int fixedCount = _fixes.Values.Where(f => f.ScanId == s.Id)
+            int fixedCount = _fixes.Values.Where(f => _scans[f.ScanId].Token == s.Token)
                 .SelectMany(f => (f.Body["Results"] as JArray ?? new JArray()).OfType<JObject>())
                 .Count(r => r["Ok"] != null && r["Ok"].Type == JTokenType.Boolean && (bool)r["Ok"]);
             if (fixedCount > 0) return "고친 것 " + fixedCount + "건";
@@ -344,8 +356,8 @@ namespace PcServer
             return "점검 · 볼 줄 " + concerns + "개";
         }
 
-        // ── /api/upload/fix-report: kept beside the scan it belongs to ──
-        private int UploadFix(JObject j, string token, out object answer)
+        // ── /api/upload/fix-report: kept beside the scan it belongs to, if that scan is this customer's ──
+        private int UploadFix(JObject j, string token, string customer, out object answer)
         {
             string id = Str(j, "ReportId"), scanId = Str(j, "ScanId");
             if (string.IsNullOrEmpty(id) || string.IsNullOrEmpty(scanId))
@@ -354,7 +366,7 @@ namespace PcServer
                 return 400;
             }
             Scan s;
-            if (!_scans.TryGetValue(scanId, out s) || s.Token != token)
+            if (!_scans.TryGetValue(scanId, out s) || s.Customer != customer)
             {
                 answer = Error("이 고친 결과가 붙을 점검을 받은 적이 없습니다");
                 return 404;
@@ -423,7 +435,7 @@ namespace PcServer
             return new
             {
                 summary = summary,
-                confidence = "medium",
+                confidence = worst.Any(f => Weight(f) == 2) ? "high" : worst.Count > 0 ? "medium" : "low",
                 points = worst.Take(5).Select(f => new { text = Str(f, "Title"), seen = true }).ToList(),
                 candidates = candidates,
                 sources = new object[0],

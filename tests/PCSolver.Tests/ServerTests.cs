@@ -61,10 +61,17 @@ namespace PCSolver.Tests
         static Finding Row(string id, Severity s, string fixKind = null) =>
             new Finding { Id = id, Category = Category.Adware, Severity = s, Title = "줄 " + id, Detail = "근거 " + id, FixKind = fixKind };
 
+        static string SaveFix(string scanId, string findingId) => FixReportStore.Save(new FixReport
+        {
+            ReportId = Guid.NewGuid().ToString(), ScanId = scanId, AtKst = Kst.Now(),
+            Results = { new FixReportRow { FindingId = findingId, FixKind = "run-entry-off", Ok = true } },
+        });
+
         [Fact]
         public void PairsWithAGoodCodeOnceAndRefusesOthers()
         {
-            var s = new PairSession(new ServerClient(new HttpTransport(_srv.BaseUrl)), () => Pending);
+            // Through localhost, which ServerAddress.Resolve takes as well as 127.0.0.1.
+            var s = new PairSession(new ServerClient(new HttpTransport(_srv.BaseUrl.Replace("127.0.0.1", "localhost"))), () => Pending);
             string code = _srv.FirstCode;
             PairResult ok = s.Connect(" " + code.Substring(0, 3) + "-" + code.Substring(3) + " ");
             Assert.True(ok.Ok, ok.Error);
@@ -77,22 +84,18 @@ namespace PCSolver.Tests
                 var other = new PairSession(new ServerClient(new HttpTransport(_srv.BaseUrl)), () => Pending);
                 PairResult r = other.Connect(bad);
                 Assert.False(r.Ok);
-                Assert.Contains("번호", r.Error);
+                Assert.Equal("번호가 맞지 않거나 이미 쓴 번호입니다 — 휴대폰에서 새 번호를 받아 주세요", r.Error);
                 Assert.False(other.IsPaired);
             }
         }
 
         [Fact]
-        public void UploadsSavedScansAndFixReportsAndKnowsTheSamePc()
+        public void UploadsSavedScansAndFixReportsAndKnowsTheSamePcFromAnEarlierPairing()
         {
             PairSession s = Paired();
             ScanResult first = Scan(Row("a", Severity.Danger, "run-entry-off"));
             string firstFile = PendingStore.Save(first);
-            string fixFile = FixReportStore.Save(new FixReport
-            {
-                ReportId = Guid.NewGuid().ToString(), ScanId = first.ScanId, AtKst = Kst.Now(),
-                Results = { new FixReportRow { FindingId = "a", FixKind = "run-entry-off", Ok = true } },
-            });
+            string fixFile = SaveFix(first.ScanId, "a");
             Assert.Single(PendingStore.List());
 
             UploadSummary sum = s.SendPending(CancellationToken.None, null);
@@ -103,8 +106,10 @@ namespace PCSolver.Tests
             Assert.Null(ScreenState.MatchLine(s.LatestAnswer));   // first visit of this PC
             Assert.True(s.WasSent(first.ScanId));
 
-            // The measurement rewrites a saved file while it waits, not once it has gone.
+            // The recheck after the fix: the measurement rewrites its saved file while it waits, not
+            // once it has gone; this pairing's own first scan is not its last visit.
             ScanResult second = Scan(Row("b", Severity.Caution));
+            second.IsRecheck = true;
             string secondFile = PendingStore.Save(second);
             second.Findings.Add(Row("perf:cpu", Severity.Caution));
             Assert.True(PendingStore.Overwrite(secondFile, second));
@@ -112,8 +117,19 @@ namespace PCSolver.Tests
             Assert.Equal(1, s.SendPending(CancellationToken.None, null).Sent);
             Assert.False(PendingStore.Overwrite(secondFile, second));
             Assert.False(File.Exists(secondFile));
+            Assert.Null(ScreenState.MatchLine(s.LatestAnswer));
 
-            Assert.Equal("같은 PC 확인됨 — " + UploadTexts.LastVisit(Kst.Format(first.AtKst), "고친 것 1건"),
+            // Paired again for the same customer: the earlier pairing's scan sent again and a fix
+            // report for its recheck are taken, and the next scan names that pairing as the last
+            // visit, with the fixes on all its scans.
+            Assert.True(s.Connect(_srv.NewCode()).Ok);
+            PendingStore.Save(first);
+            SaveFix(second.ScanId, "b");
+            sum = s.SendPending(CancellationToken.None, null);
+            Assert.Equal((2, 0, 0), (sum.Sent, sum.Rejected, sum.Failed));
+            PendingStore.Save(Scan());
+            Assert.Equal(1, s.SendPending(CancellationToken.None, null).Sent);
+            Assert.Equal("같은 PC 확인됨 — " + UploadTexts.LastVisit(Kst.Format(second.AtKst), "고친 것 2건"),
                 ScreenState.MatchLine(s.LatestAnswer));
         }
 
@@ -134,6 +150,7 @@ namespace PCSolver.Tests
             }
             AiPanelModel m = AiPanel.Build(d.View, rows, new HashSet<string>(), s.IsPaired);
             Assert.Same(rows[2], m.Candidates[0].FixFinding);   // most severe first, its [고치기]
+            Assert.Equal("high", d.View.Answer.Confidence);   // a danger row among the findings
 
             AiFeedbackResult sent = s.SendAiFeedback(scan.ScanId, "other", "전원 케이블");
             Assert.True(sent.Ok, sent.Error);

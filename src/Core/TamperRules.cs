@@ -145,9 +145,11 @@ namespace PCSolver.Core
             var a = addr.Trim();
             var scheme = a.IndexOf("://", StringComparison.Ordinal);
             if (scheme >= 0) a = a.Substring(scheme + 3);
+            // The host part is cut before '=' is looked for, so a query such as "?x=1" is not
+            // taken for a "scheme=host" proxy entry.
+            a = a.Split(';', '/', ' ', '?')[0];
             var eq = a.IndexOf('=');
             if (eq >= 0) a = a.Substring(eq + 1);
-            a = a.Split(';', '/', ' ')[0];
             var colon = a.LastIndexOf(':');
             // colon > 0 keeps a value that starts with ':'. An IPv6 literal loses its last group,
             // but IsPrivate rejects IPv6 anyway.

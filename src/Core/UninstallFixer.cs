@@ -226,6 +226,7 @@ namespace PCSolver.Core
             {
                 Normalize(_folders.ProgramFiles),
                 Normalize(_folders.ProgramFilesX86),
+                Normalize(_folders.ProgramFiles64),
             };
             if (windows != null)
             {

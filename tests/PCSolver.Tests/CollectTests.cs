@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using PCSolver.Core;
 using PCSolver.Core.Collect;
 using PCSolver.Core.Disk;
@@ -104,6 +105,14 @@ namespace PCSolver.Tests
             var unread = KernelMinidump.Analyze(new byte[64], null);
             Assert.Equal(KernelMinidump.NoteUnreadable, unread.Note);
             Assert.Equal(KernelMinidump.NoteUnreadable, KernelMinidump.Analyze(null, null).Note);
+            // A triage header with no driver list still gives its crash time, read from SystemTime at 0xFA8.
+            var dump = new byte[0x2050];
+            Encoding.ASCII.GetBytes("PAGEDU64").CopyTo(dump, 0);
+            BitConverter.GetBytes(34404).CopyTo(dump, 0x30);
+            BitConverter.GetBytes(4).CopyTo(dump, 0xF98);
+            var crashed = new DateTime(2026, 3, 4, 5, 6, 7, DateTimeKind.Utc);
+            BitConverter.GetBytes(crashed.ToFileTimeUtc()).CopyTo(dump, 0xFA8);
+            Assert.Equal(crashed, KernelMinidump.Analyze(dump, null).AtUtc);
             var h = new HealthInputs { BugChecks30d = 1, BugCheckRecords = new List<BugCheckRecord> { Bug(0x1A) }, DumpCulprits = new List<DumpCulprit> { unread } };
             Assert.Contains("읽지 못한 덤프가 있음", HealthJudge.Judge(h).Single(f => f.Id == "health:bsod:0000001a").Detail);
             Assert.Equal(1, CrashJudge.BugCheckCount(h, true));

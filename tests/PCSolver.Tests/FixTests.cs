@@ -212,5 +212,26 @@ namespace PCSolver.Tests
             Assert.Contains(ran, x => x.StartsWith("MpCmdRun.exe -Scan", StringComparison.Ordinal));
             Assert.Empty(_store.List());
         }
+
+        [Fact]
+        public void AnUninstallerUnderThe64BitProgramFilesRunsFromA32BitProcess()
+        {
+            // Under Mono "C:\…" is one file name in the current folder; on Windows the test's own folder stands in.
+            string pf64 = Path.DirectorySeparatorChar == '\\' ? _dir : @"C:\pcsolver-pf64-" + Guid.NewGuid().ToString("N");
+            string exe = pf64 + @"\uninst.exe";
+            File.WriteAllText(exe, "");
+            try
+            {
+                // A 32-bit process on 64-bit Windows sees the x86 folder as its Program Files.
+                var folders = new SystemFolders { ProgramFiles = @"C:\PF (x86)", ProgramFilesX86 = @"C:\PF (x86)", ProgramFiles64 = pf64 };
+                string ran = null;
+                var ops = new MemoryOps { ProcHandler = (file, args) => { ran = file + " " + args; return new ProcResult { Started = true }; } };
+                var f = Row("prog:x", "uninstall", ("hive", "HKLM"), ("uninstall", "\"" + exe + "\" /S"));
+                var got = new UninstallFixer(folders).Apply(f, ops, out _);
+                Assert.True(got.Ok, got.Message);
+                Assert.EndsWith("uninst.exe /S", ran);
+            }
+            finally { File.Delete(exe); }
+        }
     }
 }

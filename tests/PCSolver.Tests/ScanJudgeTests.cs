@@ -58,6 +58,9 @@ namespace PCSolver.Tests
             // Embedded danger name → startup row; the security module with the same name is spared.
             Assert.Single(r.Findings, f => f.FixKind == "run-entry-off" && f.Severity == Severity.Danger);
             Assert.Contains("proxy", ids);
+            // A PAC address is judged by its host, not by a value in its query.
+            var pac = new TamperInputs { Proxy = new ProxySetting { AutoConfigUrl = "http://pac.example.com/proxy.pac?v=1" } };
+            Assert.Contains("광고 프로그램이", TamperJudge.Judge(pac).Single().Detail);
             Assert.Equal("USB002", r.Findings.Single(f => f.Id == "prn-port:사무실").Data["to"]);
             Assert.Contains("health:free:C:", ids);
             Assert.Contains("backup:status", ids);

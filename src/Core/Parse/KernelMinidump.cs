@@ -8,7 +8,7 @@ namespace PCSolver.Core.Parse
     /// <summary>x64 커널 트리아지 덤프(미니덤프)를 읽어 멈춤을 일으켰을 만한 드라이버를 고른다.
     ///
     /// 자리(x64): _DUMP_HEADER 0x0/ValidDump 0x4/MachineImageType 0x30/BugCheckCode 0x38/
-    ///   BugCheckParameter 0x40/ContextRecord 0x348/Exception 0xF00/DumpType 0xF98/SystemTime 0xFB0, 헤더 0x2000.
+    ///   BugCheckParameter 0x40/ContextRecord 0x348/Exception 0xF00/DumpType 0xF98/SystemTime 0xFA8, 헤더 0x2000.
     /// 트리아지 덤프(DumpType=4): 헤더 뒤 DUMP_TRIAGE_CONTEXT { Context 0xC/Exception 0x10/
     ///   CallStack 0x28/Sizeofcallstack 0x2C/DriverListStart 0x30/DriverCount 0x34/DataBlocks 0x78/DataBlocksCount 0x7C }.
     /// 데이터 블록 디렉터리: ULONG64 Address 0x0/ULONG Offset 0x8/ULONG Size 0xC (한 줄 0x10).
@@ -42,7 +42,7 @@ namespace PCSolver.Core.Parse
         internal const int HdrContextRecord = 0x348;
         internal const int HdrException = 0xF00;
         internal const int HdrDumpType = 0xF98;            // 4 = 트리아지
-        internal const int HdrSystemTime = 0xFB0;          // FILETIME(UTC)
+        internal const int HdrSystemTime = 0xFA8;          // FILETIME(UTC)
         internal const int HeaderSize = 0x2000;
         internal const uint MachineAmd64 = 34404;
         internal const uint DumpTypeTriage = 4;

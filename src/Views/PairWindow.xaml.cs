@@ -306,6 +306,14 @@ namespace PCSolver.Views
                     Log.Write("휴대폰과 연결 창", "느림 줄이 더해져 미리 보기를 다시 그림 - 다시 [올리기] 를 기다림");
                     return;
                 }
+                // A stop asked for while collecting ends the upload here, before anything is sent.
+                if (token.IsCancellationRequested)
+                {
+                    EndUpload();
+                    PrimaryButton.IsEnabled = again.HasAnythingToUpload;
+                    ShowMessage("올리기를 그만두었습니다 — 점검 결과는 이 PC 에 남겨 두었습니다");
+                    return;
+                }
                 // ApplyPreview turns the button back on when there is anything to upload. It must
                 // stay off for the rest of this upload.
                 PrimaryButton.IsEnabled = false;

@@ -132,7 +132,7 @@ namespace PCSolver.Core
 }
 namespace PCSolver.Core.Disk
 {
-    public enum DwSource { None, Nvme, Ata }
+    public enum DiskHealthSource { None, Nvme, Ata }
 }
 namespace PCSolver.Core.Parse
 {

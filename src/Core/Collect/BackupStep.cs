@@ -87,11 +87,11 @@ namespace PCSolver.Core.Collect
                 // and a later restore point count cannot switch it back on.
                 if (policy == 1) { b.RestoreOn = false; b.RestorePolicyOff = true; return; }
 
-                int? per = Dword(root, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\SystemRestore",
+                int? interval = Dword(root, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\SystemRestore",
                                  "RPSessionInterval");
                 // When the value is missing, RestoreOn stays null (unknown); it is never set to
                 // false here.
-                if (per != null) b.RestoreOn = per != 0;
+                if (interval != null) b.RestoreOn = interval != 0;
             }
         }
 
@@ -179,7 +179,7 @@ namespace PCSolver.Core.Collect
         /// </summary>
         private static void ReadOneDrive(BackupStatus b)
         {
-            var bames = new List<string>();
+            var accountRoots = new List<string>();
 
             using (var key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\OneDrive\Accounts"))
             {
@@ -189,20 +189,20 @@ namespace PCSolver.Core.Collect
                     {
                         using (var acct = key.OpenSubKey(sub))
                         {
-                            string bame = acct == null ? null : acct.GetValue("UserFolder") as string;
-                            if (!string.IsNullOrWhiteSpace(bame))
-                                bames.Add(bame.Trim().TrimEnd('\\') + @"\");
+                            string userFolder = acct == null ? null : acct.GetValue("UserFolder") as string;
+                            if (!string.IsNullOrWhiteSpace(userFolder))
+                                accountRoots.Add(userFolder.Trim().TrimEnd('\\') + @"\");
                         }
                     }
                 }
             }
 
-            b.OneDriveSignedIn = bames.Count > 0;
+            b.OneDriveSignedIn = accountRoots.Count > 0;
             // With no account there is nothing to compare against, so OneDriveFolders stays null
             // and the log shows "모름".
-            if (bames.Count == 0) return;
+            if (accountRoots.Count == 0) return;
 
-            var bases = new List<string>();
+            var backedUpFolders = new List<string>();
 
             foreach (var kv in new[] {
                          new KeyValuePair<string, Environment.SpecialFolder>("바탕화면", Environment.SpecialFolder.DesktopDirectory),
@@ -216,12 +216,12 @@ namespace PCSolver.Core.Collect
                 // itself still matches its own prefix.
                 string fullDir = full.TrimEnd('\\') + @"\";
 
-                bool inside = bames.Any(r => fullDir.StartsWith(r, StringComparison.OrdinalIgnoreCase));
-                if (inside) bases.Add(kv.Key);
+                bool inside = accountRoots.Any(r => fullDir.StartsWith(r, StringComparison.OrdinalIgnoreCase));
+                if (inside) backedUpFolders.Add(kv.Key);
             }
 
             // 폴더가 OneDrive 계정 폴더 **안**일 때만 넣는다.
-            b.OneDriveFolders = bases; // 비어 있으면 = 없음
+            b.OneDriveFolders = backedUpFolders; // 비어 있으면 = 없음
         }
 
         private static int? Dword(RegistryKey root, string path, string name)

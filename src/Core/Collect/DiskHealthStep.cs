@@ -25,7 +25,7 @@ namespace PCSolver.Core.Collect
 
             Log.Write("점검 - " + Name, string.Join(", ", rows.Select(r => "디스크 " + r.Number + " " + (r.Model ?? "모델 모름")
                 + (string.IsNullOrEmpty(r.Letters) ? "" : " (" + r.Letters + ")") + " " + (r.Kind ?? "종류 모름")
-                + (r.Source == DwSource.None ? " · 건강 정보 못 읽음" : " · " + r.Source))));
+                + (r.Source == DiskHealthSource.None ? " · 건강 정보 못 읽음" : " · " + r.Source))));
         }
     }
 }

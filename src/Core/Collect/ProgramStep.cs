@@ -65,8 +65,8 @@ namespace PCSolver.Core.Collect
         {
             // 이벤트 기록과 설치 목록을 합쳐 최근 변경 목록을 만든다.
             var rec = RecentChangeParser.Collect(
-                () => { int capped; return CrashLogReader.Read("Application", MsiQuery, (r, at) => RecentChangeParser.Msi(at, r.Id, CrashLogReader.Values(r)), ctx.Cancel, false, out capped); },
-                () => { int capped; return CrashLogReader.Read("System", UpdateQuery, (r, at) => RecentChangeParser.WindowsUpdate(at, CrashLogReader.Values(r)), ctx.Cancel, false, out capped); },
+                () => { int seen; return CrashLogReader.Read("Application", MsiQuery, (r, at) => RecentChangeParser.Msi(at, r.Id, CrashLogReader.Values(r)), ctx.Cancel, false, out seen); },
+                () => { int seen; return CrashLogReader.Read("System", UpdateQuery, (r, at) => RecentChangeParser.WindowsUpdate(at, CrashLogReader.Values(r)), ctx.Cancel, false, out seen); },
                 ctx.Adware.Programs,
                 Kst.Now(),
                 line => Log.Write("점검 - 최근 설치 기록", line));

@@ -25,7 +25,7 @@ namespace PCSolver.Core.Disk
             public string Serial;
             /// <summary>"NVMe SSD" · "SSD" · "HDD", 모르면 null.</summary>
             public string Kind;
-            public DwSource Source;
+            public DiskHealthSource Source;
             public DiskHealthInfo Health = new DiskHealthInfo();
         }
 
@@ -108,7 +108,7 @@ namespace PCSolver.Core.Disk
 
                 row.Health.Letters = row.Letters;
                 row.Health.Model = row.Model;
-                row.Health.ReadOk = row.Source != DwSource.None;
+                row.Health.ReadOk = row.Source != DiskHealthSource.None;
                 return row;
             }
         }
@@ -132,7 +132,7 @@ namespace PCSolver.Core.Disk
             var log = new byte[NvmeLogSize];
             Array.Copy(buf, at, log, 0, NvmeLogSize);
             ReadNvmeLog(row.Health, log);
-            row.Source = DwSource.Nvme;
+            row.Source = DiskHealthSource.Nvme;
         }
 
         private static void ReadAta(SafeFileHandle h, DiskRow row)
@@ -143,7 +143,7 @@ namespace PCSolver.Core.Disk
             var data = new byte[512];
             Array.Copy(buf, 4, data, 0, 512);
             ReadAtaData(row.Health, BitConverter.ToUInt32(buf, 0) != 0, data);
-            row.Source = DwSource.Ata;
+            row.Source = DiskHealthSource.Ata;
         }
 
         /// <summary>NVMe 건강 기록(512바이트)을 옮긴다.</summary>

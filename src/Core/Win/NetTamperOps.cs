@@ -152,7 +152,6 @@ namespace PCSolver.Core.Win
             var cleaned = (servers ?? new string[0]).Where(s => !string.IsNullOrWhiteSpace(s)).Select(s => s.Trim()).ToArray();
             // Any entry that is not IPv4 rejects the whole request; nothing is partially applied.
             if (cleaned.Any(s => !TamperRules.IsIPv4(s))) return false;
-            var a = cleaned;
             try
             {
                 var opts = new EnumerationOptions { Timeout = WmiTimeout, ReturnImmediately = false };
@@ -165,7 +164,7 @@ namespace PCSolver.Core.Win
                         using (o)
                         using (var p = o.GetMethodParameters("SetDNSServerSearchOrder"))
                         {
-                            p["DNSServerSearchOrder"] = a.Length == 0 ? null : a; // 빈 배열 대신 null = 자동(DHCP)
+                            p["DNSServerSearchOrder"] = cleaned.Length == 0 ? null : cleaned; // 빈 배열 대신 null = 자동(DHCP)
                             using (var res = o.InvokeMethod("SetDNSServerSearchOrder", p, null))
                             {
                                 uint rv = res == null || res["ReturnValue"] == null ? uint.MaxValue : Convert.ToUInt32(res["ReturnValue"]);

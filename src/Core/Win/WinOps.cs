@@ -312,7 +312,7 @@ namespace PCSolver.Core.Win
             try
             {
                 using (var @base = OpenBase(hive, wow64_32))
-                    return @base == null ? (int?)null : NetTamperOps.GetDword(@base, keyPath, name);
+                    return @base == null ? null : NetTamperOps.GetDword(@base, keyPath, name);
             }
             catch (Exception) { return null; }
         }

@@ -73,8 +73,8 @@ namespace PCSolver.Core.Win
                     double cpuInst = Clamp(Wmi.Long(o, "PercentProcessorTime") / (double)_cores);   // 코어 합계 기준 값을 0..100으로
                     // Bytes to MiB: 52428800 gives 50.
                     double memMiB  = Wmi.Long(o, "WorkingSetPrivate") / (1024.0 * 1024.0);
-                    double iopsKib = Wmi.Long(o, "IODataBytesPersec") / 1024.0;                 // 입출력 데이터 바이트/초(KiB)
-                    ps.Procs.Add((PerfSampler.BaseName(name), cpuInst, memMiB, iopsKib));
+                    double diskKbps = Wmi.Long(o, "IODataBytesPersec") / 1024.0;                 // 입출력 데이터 바이트/초(KiB)
+                    ps.Procs.Add((PerfSampler.BaseName(name), cpuInst, memMiB, diskKbps));
                 }
             }
             catch (Exception ex)

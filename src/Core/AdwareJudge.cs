@@ -123,7 +123,7 @@ namespace PCSolver.Core
             private readonly List<string> _serverDanger = new List<string>();  // 서버 소식(발견 쪽에만 씀)
             private readonly List<string> _publishers = new List<string>();
             private readonly List<string> _hosts = new List<string>();         // 믿는 도메인
-            private readonly List<string> _tokens = new List<string>();        // 믿는 전체 주소
+            private readonly List<string> _trustedUrls = new List<string>();   // 믿는 전체 주소
             private readonly List<string> _riskDirs = new List<string>();      // 앱데이터/임시/공개 (펴서 보관)
             private readonly List<string> _tempDirs = new List<string>();
             private readonly List<string> _publicDirs = new List<string>();
@@ -157,7 +157,7 @@ namespace PCSolver.Core
                         var v = (s ?? "").Trim().ToLowerInvariant();
                         if (v.Length == 0) continue;
                         // ':' 없이 '.' 이 있으면 도메인(서브 도메인까지 믿음), 아니면 전체 주소(정확히 일치할 때만 믿음).
-                        if (v.IndexOf(':') < 0 && v.IndexOf('.') > 0) _hosts.Add(v); else _tokens.Add(v);
+                        if (v.IndexOf(':') < 0 && v.IndexOf('.') > 0) _hosts.Add(v); else _trustedUrls.Add(v);
                     }
 
                 // 위험한 경로: 앱 데이터·임시·공용 폴더. 빈 값은 Canon 이 버린다.
@@ -357,7 +357,7 @@ namespace PCSolver.Core
                 if (x.Disabled) return; // 이미 꺼진 확장
                 // Extensions bundled with the browser, or themes and policy items at those
                 // locations, are skipped before any name check.
-                if (x.Location == ExtensionLocation.DefaultInstall || x.Location == ExtensionLocation.ThemeOrPolicy) return; // 브라우저에 딸린 확장
+                if (x.Location == ExtensionLocation.Component || x.Location == ExtensionLocation.ExternalComponent) return; // 브라우저에 딸린 확장
                 if (SecurityModules.IsProtected(x.Name) != null) return; // 보안 프로그램
                 // The extension id is checked before the display name.
                 string by = MatchDanger(x.Id, x.Name);
@@ -374,8 +374,8 @@ namespace PCSolver.Core
                     sev = Severity.Caution;
                     if (x.FromPolicy) reasons.Add("정책으로 강제 설치됨");
                     if (!x.FromStore) reasons.Add("스토어에서 받은 것이 아님");
-                    if (x.Location == ExtensionLocation.Registry || x.Location == ExtensionLocation.ExternalRegistry
-                        || x.Location == ExtensionLocation.ExternalOther) reasons.Add("다른 프로그램이 설치함");
+                    if (x.Location == ExtensionLocation.ExternalRegistry || x.Location == ExtensionLocation.ExternalPrefDownload
+                        || x.Location == ExtensionLocation.ExternalPref) reasons.Add("다른 프로그램이 설치함");
                 }
                 else return;
 
@@ -401,8 +401,8 @@ namespace PCSolver.Core
             public void Home(BrowserHome h, List<Finding> list)
             {
                 var reasons = new List<string>();
-                var platforms = UntrustedHosts(h.StartupUrls);
-                if (platforms.Count > 0) reasons.Add("시작 페이지 " + string.Join(", ", platforms));
+                var startHosts = UntrustedHosts(h.StartupUrls);
+                if (startHosts.Count > 0) reasons.Add("시작 페이지 " + string.Join(", ", startHosts));
                 // The list holds one URL, so at most one host is reported.
                 if (h.HomePage != null) { var hp = UntrustedHosts(new[] { h.HomePage }); if (hp.Count > 0) reasons.Add("홈 단추 " + hp[0]); }
                 if (h.SearchUrl != null) { var sh = UntrustedHosts(new[] { h.SearchUrl }); if (sh.Count > 0) reasons.Add("기본 검색 " + sh[0]); }
@@ -538,7 +538,7 @@ namespace PCSolver.Core
 
                 // 전체 주소로 등재한 것은 정확히 일치할 때만 믿음.
                 var trimmed = low.TrimEnd('/');
-                foreach (var t in _tokens)
+                foreach (var t in _trustedUrls)
                     if (trimmed == t) return false;
 
                 Uri u;

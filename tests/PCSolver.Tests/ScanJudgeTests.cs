@@ -185,7 +185,7 @@ namespace PCSolver.Tests
         {
             var rules = AdwareRules.LoadEmbedded();
             BrowserExtension Ext(int loc) => new BrowserExtension { Browser = "Chrome", Profile = "Default", Id = "abc" + loc, Name = "확장", Location = loc };
-            var input = new AdwareInputs { Extensions = { Ext(ExtensionLocation.DefaultInstall), Ext(ExtensionLocation.ThemeOrPolicy), Ext(ExtensionLocation.ExternalRegistry) } };
+            var input = new AdwareInputs { Extensions = { Ext(ExtensionLocation.Component), Ext(ExtensionLocation.ExternalComponent), Ext(ExtensionLocation.ExternalPrefDownload) } };
             var rows = AdwareJudge.Judge(input, rules).Where(f => f.FixKind == "ext-block").ToList();
             Assert.Single(rows);
             Assert.Contains("다른 프로그램이 설치함", rows[0].Detail);

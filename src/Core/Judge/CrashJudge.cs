@@ -55,7 +55,7 @@ namespace PCSolver.Core.Judge
         // 코드별로 나눈 묶음에 건 Take는 그룹 수가 늘면 "상위 5개"가 아니라 코드값 오름차순 5개가 된다.
         // 횟수→최근 순으로 세우고 앞에서 자른다.
 
-        private static System.Collections.Generic.IEnumerable<Finding> JudgeBugChecks(List<BugCheckRecord> records, bool capped)
+        private static IEnumerable<Finding> JudgeBugChecks(List<BugCheckRecord> records, bool capped)
         {
             // Groups are ranked by count, then by newest crash, then by code, so the result does
             // not depend on input order. Null records are dropped before grouping.
@@ -72,11 +72,10 @@ namespace PCSolver.Core.Judge
                 string korean = BugCheckNames.Korean(g.Code);
                 string official = BugCheckNames.Official(g.Code);
                 if (korean == null) korean = "오류 종류 0x" + hex;
-                string title = korean;
                 string dates = string.Join(", ", g.Items.Take(3).Select(r => Day(r.AtUtc)));
                 string detail = "코드 0x" + hex + (official == null ? "" : "(" + official + ")") + " · " + dates;
                 yield return Row("health:bsod:" + hex.ToLowerInvariant(),
-                    "블루스크린: " + title + " (최근 30일 " + Times(g.Items.Count, capped) + ")", detail);
+                    "블루스크린: " + korean + " (최근 30일 " + Times(g.Items.Count, capped) + ")", detail);
             }
         }
 
@@ -146,7 +145,7 @@ namespace PCSolver.Core.Judge
             return records + keep;
         }
 
-        private static System.Collections.Generic.IEnumerable<Finding> JudgeBugChecksWithDumps(HealthInputs h)
+        private static IEnumerable<Finding> JudgeBugChecksWithDumps(HealthInputs h)
         {
             if (h.BugCheckRecords == null && h.DumpCulprits == null) yield break;
             var rows = PairCrashes(h.BugCheckRecords, h.DumpCulprits);
@@ -168,7 +167,6 @@ namespace PCSolver.Core.Judge
                 string korean = BugCheckNames.Korean(g.Code);
                 string official = BugCheckNames.Official(g.Code);
                 if (korean == null) korean = "오류 종류 0x" + hex;
-                string title = korean;
                 string head = "코드 0x" + hex + (official == null ? "" : "(" + official + ")");
                 // Only the three newest crashes in a group get dates and driver text; the title
                 // count still covers the whole group.
@@ -192,13 +190,13 @@ namespace PCSolver.Core.Judge
                         detail = FitPerCrash(head, shown.Select((c, i) => Day(c.AtUtc) + " " + texts[i]).ToList());
                 }
                 yield return Row("health:bsod:" + hex.ToLowerInvariant(),
-                    "블루스크린: " + title + " (최근 30일 " + Times(g.Items.Count, h.BugChecksCapped) + ")", detail);
+                    "블루스크린: " + korean + " (최근 30일 " + Times(g.Items.Count, h.BugChecksCapped) + ")", detail);
             }
         }
 
         // 머리에 붙여도 300자(MaxDetail) 안에 들도록 세 줄 가운데 앞에서부터 맞는 만큼만.
         // 0번째는 항상 넣는다.
-        private static string FitPerCrash(string head, System.Collections.Generic.List<string> parts)
+        private static string FitPerCrash(string head, List<string> parts)
         {
             string detail = head;
             int taken = 0;
@@ -228,7 +226,7 @@ namespace PCSolver.Core.Judge
                 var name = Cut(d.DriverFile.Trim(), NameCut, ellipsis: true);
                 if (d.Uncertain) return "원인일 수 있는 드라이버: " + name
                     + " (" + (string.IsNullOrWhiteSpace(d.Note) ? "파일 정보 없음" : d.Note.Trim()) + ")";
-                var parts = new System.Collections.Generic.List<string>();
+                var parts = new List<string>();
                 if (!string.IsNullOrWhiteSpace(d.Company)) parts.Add(Cut(d.Company.Trim(), DriverCompanyCut, ellipsis: true));
                 if (!string.IsNullOrWhiteSpace(d.Version)) parts.Add("버전 " + Cut(d.Version.Trim(), DriverVersionCut, ellipsis: true));
                 if (!string.IsNullOrWhiteSpace(d.FileDate)) parts.Add(d.FileDate.Trim());
@@ -238,9 +236,9 @@ namespace PCSolver.Core.Judge
             return d.Uncertain ? "원인 드라이버 불확실 (" + note + ")" : "원인 드라이버: " + note;
         }
 
-        private static System.Collections.Generic.IEnumerable<Finding> JudgeAppFails(List<AppFailRecord> records, bool capped)
+        private static IEnumerable<Finding> JudgeAppFails(List<AppFailRecord> records, bool capped)
         {
-            var usedIds = new System.Collections.Generic.Dictionary<string, int>();
+            var usedIds = new Dictionary<string, int>();
             var groups = AppFailGroups.Pick(records)
                                       .Select(g => new { Key = g[0].Exe.Trim().ToLowerInvariant(), Items = g })
                                       .Take(MaxAppRows);
@@ -259,7 +257,7 @@ namespace PCSolver.Core.Judge
                                  .Select(m => m.OrderByDescending(r => r.AtUtc).First().Module.Trim())
                                  .FirstOrDefault();
 
-                var parts = new System.Collections.Generic.List<string>();
+                var parts = new List<string>();
                 if (crashes > 0) parts.Add("비정상 종료 " + crashes.ToString() + "번");
                 if (hangs > 0) parts.Add("응답 없음 " + hangs.ToString() + "번");
                 if (module != null) parts.Add("오류가 난 부품 파일: " + Cut(module, NameCut, ellipsis: true));
@@ -273,7 +271,7 @@ namespace PCSolver.Core.Judge
             }
         }
 
-        private static System.Collections.Generic.IEnumerable<Finding> JudgeHardware(List<HardwareErrorRecord> records, bool capped)
+        private static IEnumerable<Finding> JudgeHardware(List<HardwareErrorRecord> records, bool capped)
         {
             var groups = records.Where(r => r != null)
                                 .GroupBy(r => r.EventId)
@@ -298,7 +296,7 @@ namespace PCSolver.Core.Judge
                                     .Take(3)
                                     .Select(c => Cut(c, ComponentCut, ellipsis: true))
                                     .ToList();
-                var parts = new System.Collections.Generic.List<string>();
+                var parts = new List<string>();
                 if (components.Count > 0) parts.Add("부품: " + string.Join(", ", components));
                 parts.Add("마지막 " + Day(g.Items[0].AtUtc));
                 parts.Add("메모리 · CPU · 연결 장치 점검이 필요할 수 있습니다");
@@ -307,7 +305,7 @@ namespace PCSolver.Core.Judge
             }
         }
 
-        private static System.Collections.Generic.IEnumerable<Finding> JudgePowerLoss(List<PowerLossRecord> records, bool capped)
+        private static IEnumerable<Finding> JudgePowerLoss(List<PowerLossRecord> records, bool capped)
         {
             // Only records with a zero bugcheck code count; losses that carry a code are left out
             // of this row.
@@ -351,7 +349,7 @@ namespace PCSolver.Core.Judge
             return s.Substring(0, len) + (ellipsis ? "…" : "");
         }
 
-        private static string UniqueId(string id, System.Collections.Generic.Dictionary<string, int> seen)
+        private static string UniqueId(string id, Dictionary<string, int> seen)
         {
             int n;
             if (!seen.TryGetValue(id, out n))
@@ -368,8 +366,8 @@ namespace PCSolver.Core.Judge
         /// <summary>
         /// Event ids whose non-fatal groups get the "수정된 오류" title.
         /// </summary>
-        private static readonly System.Collections.Generic.HashSet<int> CorrectedIds =
-            new System.Collections.Generic.HashSet<int> { 17, 19, 47 };
+        private static readonly HashSet<int> CorrectedIds =
+            new HashSet<int> { 17, 19, 47 };
 
         /// <summary>
         /// One blue-screen occurrence: a record, a record paired with a dump, or a dump with no

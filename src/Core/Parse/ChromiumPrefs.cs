@@ -19,7 +19,7 @@ namespace PCSolver.Core.Parse
         /// are classed, all others count as neither.
         /// </summary>
         public bool IsPolicy => Location == 7 || Location == 9;
-        public bool IsBuiltIn => Location == 5 || Location == 10;
+        public bool IsBuiltIn => Location == ExtensionLocation.Component || Location == ExtensionLocation.ExternalComponent;
     }
 
     public class ChromiumPrefs

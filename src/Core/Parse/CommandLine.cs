@@ -77,7 +77,7 @@ namespace PCSolver.Core.Parse
             for (int i = 1; i < candidates.Count; i++)
             {
                 string tail = candidates[i].Substring(candidates[i - 1].Length)
-                    .TrimStart(Array.Empty<char>());
+                    .TrimStart();
                 if (tail.Length > 0 && (tail[0] == '-' || tail[0] == '/')) break;
                 longest = candidates[i];
             }

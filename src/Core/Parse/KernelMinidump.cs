@@ -26,7 +26,7 @@ namespace PCSolver.Core.Parse
         public const string NoteNoFileInfo = "파일 정보 없음";
         public const string NoteNoHit = "덤프에서 드라이버 주소를 찾지 못함";
 
-        // 전원 상태 오류 — 159(0x9F)와 268435615(0x1000009F)를 같은 갈래로 받는다.
+        // 전원 상태 오류 — 0x9F와 0x1000009F를 같은 갈래로 받는다.
         internal const string ViaPowerIrp = "전원 상태 오류 - 멈춘 전원 요청을 붙잡고 있던 장치의 드라이버";
         internal const string NotePowerStack = "전원 상태 오류 - 멈춘 장치에 붙은 드라이버";
         internal const string NotePnpWork = "전원 상태 오류 - 그때 장치 작업 중이던 드라이버";
@@ -36,7 +36,7 @@ namespace PCSolver.Core.Parse
         // --- _DUMP_HEADER
         internal const int HdrSignature = 0x00;            // "PAGE"
         internal const int HdrValidDump = 0x04;            // "DU64"
-        internal const int HdrMachineImageType = 0x30;     // 34404 = AMD64
+        internal const int HdrMachineImageType = 0x30;     // 0x8664 = AMD64
         internal const int HdrBugCheckCode = 0x38;
         internal const int HdrBugCheckParams = 0x40;       // ULONG64 4개
         internal const int HdrContextRecord = 0x348;
@@ -44,7 +44,7 @@ namespace PCSolver.Core.Parse
         internal const int HdrDumpType = 0xF98;            // 4 = 트리아지
         internal const int HdrSystemTime = 0xFA8;          // FILETIME(UTC)
         internal const int HeaderSize = 0x2000;
-        internal const uint MachineAmd64 = 34404;
+        internal const uint MachineAmd64 = 0x8664;
         internal const uint DumpTypeTriage = 4;
 
         // --- DUMP_TRIAGE_CONTEXT (트리아지 덤프는 헤더 뒤에서 시작)
@@ -235,8 +235,8 @@ namespace PCSolver.Core.Parse
             // instead.
             switch (code)
             {
-            case 159: // 0x9F
-            case 268435615: // 0x1000009F
+            case 0x9F:
+            case 0x1000009F:
                 // Without the saved-memory directory, kernel pointers in the parameters cannot be
                 // followed, so this branch gives up and the address search takes over.
                 var m = SavedMemory.Read(b);
@@ -258,9 +258,9 @@ namespace PCSolver.Core.Parse
                     // Tried in order: devices from the PnP completion queue, then devices whose
                     // pointers appear on the worker thread's stack, first by their own driver and
                     // then by their whole device stack.
-                    foreach (ulong dDev in PnpQueuedDevices(m, ps[3]))
+                    foreach (ulong queuedDev in PnpQueuedDevices(m, ps[3]))
                     {
-                        var fromQueue = TopmostNotWindows(m, drivers, DeviceStackTopDown(m, dDev), lookup, seen, NotePnpWork);
+                        var fromQueue = TopmostNotWindows(m, drivers, DeviceStackTopDown(m, queuedDev), lookup, seen, NotePnpWork);
                         if (fromQueue != null) return fromQueue;
                     }
                     var pnpDevs = DevicesOnThreadStack(m, ps[2], drivers);
@@ -328,18 +328,18 @@ namespace PCSolver.Core.Parse
             var stack = new List<ulong>();
             if (!IsDevice(m, dev)) return stack;
             // 아래 장치로 붙은 만큼 내려가 스택의 맨 아래를 찾는다
-            ulong up = dev;
-            var upSeen = new HashSet<ulong> { dev };
+            ulong bottom = dev;
+            var bottomSeen = new HashSet<ulong> { dev };
             for (int i = 0; i < MaxDeviceStack; i++)
             {
-                ulong ext, ext1;
-                if (!m.U64(up, DevObjectExtension, out ext) || ext == 0) break;
-                if (!m.U64(ext, DevExtAttachedTo, out ext1) || !IsDevice(m, ext1) || !upSeen.Add(ext1)) break;
-                up = ext1;
+                ulong ext, attachedTo;
+                if (!m.U64(bottom, DevObjectExtension, out ext) || ext == 0) break;
+                if (!m.U64(ext, DevExtAttachedTo, out attachedTo) || !IsDevice(m, attachedTo) || !bottomSeen.Add(attachedTo)) break;
+                bottom = attachedTo;
             }
-            var seen = new HashSet<ulong> { up };
-            stack.Add(up);
-            ulong cur = up;
+            var seen = new HashSet<ulong> { bottom };
+            stack.Add(bottom);
+            ulong cur = bottom;
             for (int i = 0; i < MaxDeviceStack; i++)
             {
                 ulong next;

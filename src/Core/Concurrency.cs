@@ -60,7 +60,7 @@ namespace PCSolver.Core {
             var start = clock();
             // Set while the last view was an end state; it switches to the slow interval and turns
             // the time limit into a normal end instead of a give-up.
-            bool seenFirst = false;                 // 끝 상태에 닿았는지
+            bool atEndState = false;                // 끝 상태에 닿았는지
             while (true) {
                 if (ct.IsCancellationRequested) return AiStop.Cancelled;
                 DiagnosisAnswer a;
@@ -72,14 +72,14 @@ namespace PCSolver.Core {
                 if (ct.IsCancellationRequested) return AiStop.Cancelled;
                 if (report != null) report(a);
                 var stop = StopFor(a);
-                if (stop == AiStop.EndState)     seenFirst = true;
+                if (stop == AiStop.EndState)     atEndState = true;
                 else if (stop != AiStop.None)    return stop;
-                else if (a.Ok && a.View != null) seenFirst = false;
+                else if (a.Ok && a.View != null) atEndState = false;
                 var spent = clock() - start;
                 // Past 15 minutes, stopping at an end state counts as EndState, otherwise as
                 // TimeLimit.
-                if (spent >= Limit) return seenFirst ? AiStop.EndState : AiStop.TimeLimit;
-                if (!wait(seenFirst ? SlowInterval : Interval, ct))
+                if (spent >= Limit) return atEndState ? AiStop.EndState : AiStop.TimeLimit;
+                if (!wait(atEndState ? SlowInterval : Interval, ct))
                     return AiStop.Cancelled;
             }
         }

@@ -5,9 +5,9 @@ using System.Linq;
 namespace PCSolver.Core
 {
     /// <summary>
-    /// 네트워크 탭 ― "DNS 가 자동이 아님 · 주소가 묶여 있음"(xf-dns-reset)을 자동으로 되돌린다.
+    /// 네트워크 탭 ― "DNS 가 자동이 아님 · 주소가 묶여 있음"을 자동으로 되돌린다.
     ///
-    /// 금지: 공개 DNS 주소(8.8.8.8 등)를 대신 넣기(원칙 1-1·1-5), 랜카드의 주소·게이트웨이를
+    /// 금지: 공개 DNS 주소(8.8.8.8 등)를 대신 넣기, 랜카드의 주소·게이트웨이를
     /// 건드리기, DNS 캐시(ipconfig /flushdns) 건드리기.
     /// </summary>
     public sealed class DnsResetFixer : IFixer

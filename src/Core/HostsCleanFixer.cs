@@ -43,7 +43,7 @@ namespace PCSolver.Core
                 // 점검한 뒤에 다른 프로그램이 이 줄들을 고쳐 놓았다면 손대지 않는다.
                 return FixHelp.Fail("점검한 뒤에 설정이 바뀌어 손대지 않았습니다. 다시 점검해 주세요.");
 
-            // The original bytes are passed along with the new ones, presumably so the write can
+            // The original bytes are passed along with the new ones, so the write can
             // refuse if the file changed after the read.
             if (!ops.WriteHostsFile(orig, updated))
                 return FixHelp.Fail("hosts 파일을 바꾸지 못했습니다. 백신이 막았거나 점검 뒤에 파일이 바뀌었을 수 있습니다.");
@@ -79,7 +79,7 @@ namespace PCSolver.Core
             // rather than as a conflict.
             if (FixHelp.SameBytes(cur, oldBytes)) return FixHelp.Ok("이미 원래 hosts 파일입니다.");
 
-            // 우리가 쓴 그 내용이 아니면 지금 파일을 덮어쓰지 않는다(원칙 3-3).
+            // 우리가 쓴 그 내용이 아니면 지금 파일을 덮어쓰지 않는다.
             if (!string.Equals(HostsFile.Hash(cur), mine, StringComparison.Ordinal))
                 return FixHelp.Fail("그 사이 hosts 파일이 또 바뀌어 되돌리지 않았습니다.");
             if (!ops.WriteHostsFile(cur, oldBytes))

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace PCSolver.Core
 {
     /// <summary>
-    /// 인터넷 옵션 · 브라우저 탭 ― "프록시가 켜져 있음"(xf-proxy-exe/-net)을 자동으로 끈다.
+    /// 인터넷 옵션 · 브라우저 탭 ― "프록시가 켜져 있음"을 자동으로 끈다.
     /// 검색·광고가 되살아나는 가장 흔한 방법이다.
     ///
     /// 끄는 것은 3꼭지다 ― ① ProxyEnable=0, ② 자동 구성 스크립트(AutoConfigURL) 값 지우기,
@@ -104,9 +104,9 @@ namespace PCSolver.Core
         /// </summary>
         public FixResult Undo(UndoRecord r, ISystemOps ops)
         {
-            string key = FixHelp.Get(r, "sid");
-            string now = TamperHelp.Sid(_currentSid);
-            if (key.Length == 0 || !String.Equals(key, now, StringComparison.OrdinalIgnoreCase))
+            string savedSid = FixHelp.Get(r, "sid");
+            string nowSid = TamperHelp.Sid(_currentSid);
+            if (savedSid.Length == 0 || !String.Equals(savedSid, nowSid, StringComparison.OrdinalIgnoreCase))
                 return FixHelp.Fail("다른 계정으로 고친 기록이라 되돌릴 수 없습니다");
 
             string enable = FixHelp.Get(r, "enable");                      // ProxyEnable 을 끌 때의 원래 값("1" only)
@@ -123,29 +123,29 @@ namespace PCSolver.Core
                 (flagChanged && (!Byte.TryParse(oldFlags, out oldFlagsByte) || !Byte.TryParse(newFlags, out newFlagsByte))))
                 return FixHelp.Fail("이 기록이 올바르지 않아 되돌리지 않았습니다.");
 
-            const string okey = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
-            var curFlags = ops.GetRegistryBytes(Hive, ConnectionsKey, ConnectionsValue, false);
+            const string setKey = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
+            var curConn = ops.GetRegistryBytes(Hive, ConnectionsKey, ConnectionsValue, false);
 
-            // 우리가 끈 뒤 그대로인지 본다. 그 사이 다시 바뀌었으면 덮어쓰지 않는다(원칙 3-3).
+            // 우리가 끈 뒤 그대로인지 본다. 그 사이 다시 바뀌었으면 덮어쓰지 않는다.
             bool pristine =
-                (enable != "1" || ops.GetRegistryDword(Hive, okey, "ProxyEnable", false).GetValueOrDefault() != 1) &&
-                (pac.Length == 0 || ops.GetRegistryKind(Hive, okey, "AutoConfigURL", false) == RegKind.Missing) &&
+                (enable != "1" || ops.GetRegistryDword(Hive, setKey, "ProxyEnable", false).GetValueOrDefault() != 1) &&
+                (pac.Length == 0 || ops.GetRegistryKind(Hive, setKey, "AutoConfigURL", false) == RegKind.Missing) &&
                 (!flagChanged ||
-                 (curFlags != null && curFlags.Length >= 12 && curFlags.Length <= MaxConnBytes && curFlags[8] == newFlagsByte));
+                 (curConn != null && curConn.Length >= 12 && curConn.Length <= MaxConnBytes && curConn[8] == newFlagsByte));
             if (!pristine)
                 return FixHelp.Fail("그 사이 프록시 설정이 바뀌어 되돌리지 않았습니다. 인터넷 옵션에서 직접 확인해 주세요.");
 
             bool failed = false;
-            if (enable == "1" && !ops.SetRegistryDword(Hive, okey, "ProxyEnable", 1, false))
+            if (enable == "1" && !ops.SetRegistryDword(Hive, setKey, "ProxyEnable", 1, false))
                 failed = true;
-            if (pac.Length > 0 && !FixHelp.WriteString(ops, Hive, okey, "AutoConfigURL", pac, false, pacKind == "ExpandString"))
+            if (pac.Length > 0 && !FixHelp.WriteString(ops, Hive, setKey, "AutoConfigURL", pac, false, pacKind == "ExpandString"))
                 failed = true;
 
             if (flagChanged)
             {
-                // Only byte 8 is restored onto the current value. curFlags is non-null here
+                // Only byte 8 is restored onto the current value. curConn is non-null here
                 // because pristine required it.
-                var restored = (byte[])curFlags.Clone();
+                var restored = (byte[])curConn.Clone();
                 restored[8] = oldFlagsByte;
                 if (!ops.SetRegistryBytes(Hive, ConnectionsKey, ConnectionsValue, restored, false))
                     failed = true;

@@ -7,15 +7,15 @@ using PCSolver.Core.Parse;
 namespace PCSolver.Core
 {
     /// <summary>
-    /// 시작 프로그램 끄기 (계획서 6.1). 지우지 않고 꺼진 표시만 남깁니다.
+    /// 시작 프로그램 끄기. 지우지 않고 꺼진 표시만 남깁니다.
     /// 되돌릴 수 있는 것은 이 프로그램이 직접 손댄 것입니다.
     ///
-    /// [검사] 작업 관리자 등이 '끔'으로 적은 뒤 PCSolver 를 닫으면,
-    ///   같은 이름의 **값**은 남아도 **꺼진 표시는 사라질** 수 있다.
-    ///   확인 화면의 목록은 아직 적혀 있던 시점의 값이라
-    ///   그 사이 바뀐 종류의 값을 되돌리기로 덮어쓰지 않게
-    ///   끄기는 정해진 종류만 손대고 되돌릴 때 종류와 값을 함께 확인한다.
-    /// [검사] 다른 계정의 값을 끄면 되돌릴 때 잘못된 계정을 건드린다.
+    /// 작업 관리자 등이 '끔'으로 적은 뒤 PCSolver 를 닫으면,
+    /// 같은 이름의 **값**은 남아도 **꺼진 표시는 사라질** 수 있다.
+    /// 확인 화면의 목록은 아직 적혀 있던 시점의 값이라
+    /// 그 사이 바뀐 종류의 값을 되돌리기로 덮어쓰지 않게
+    /// 끄기는 정해진 종류만 손대고 되돌릴 때 종류와 값을 함께 확인한다.
+    /// 다른 계정의 값을 끄면 되돌릴 때 잘못된 계정을 건드린다.
     /// </summary>
     public sealed class RunEntryOffFixer : IFixer
     {
@@ -47,8 +47,8 @@ namespace PCSolver.Core
         {
             // Both delegates can be swapped so account and clock are fixed in tests; by default
             // the real user SID and UTC time are used.
-            _currentSid = currentSid ?? new Func<string>(FixHelp.CurrentUserSid);
-            _utcNow = utcNow ?? new Func<DateTime>(() => DateTime.UtcNow);
+            _currentSid = currentSid ?? FixHelp.CurrentUserSid;
+            _utcNow = utcNow ?? (() => DateTime.UtcNow);
         }
 
         /// <summary>
@@ -225,9 +225,9 @@ namespace PCSolver.Core
 
         public FixResult Undo(UndoRecord r, ISystemOps ops)
         {
-            string sub = FixHelp.Get(r, "kind");
-            if (sub == "approved") return UndoApproved(r, ops);
-            if (sub == "registry") return UndoDelete(r, ops);
+            string recordKind = FixHelp.Get(r, "kind");
+            if (recordKind == "approved") return UndoApproved(r, ops);
+            if (recordKind == "registry") return UndoDelete(r, ops);
             return FixHelp.Fail("이 기록을 되돌리는 방법을 알지 못합니다.");
         }
 
@@ -265,7 +265,7 @@ namespace PCSolver.Core
             // BuildDisabled produced; anything else is a tampered or foreign record.
             if (!FixHelp.IsHive(hive) || !allowedSub || name.Length == 0
                 || (hadPrev && prev == null)
-                || written == null || written.Length != 12
+                || written == null || written.Length != StartupApproved.ValueLength
                 || !StartupApproved.IsDisabled(written))
                 return FixHelp.Fail("이 기록이 올바르지 않아 되돌리지 않았습니다.");
 

@@ -2,7 +2,7 @@ using System;
 
 namespace PCSolver.Core
 {
-    /// <summary>예약 작업 끄기 (계획서 6.1). Microsoft 정식 작업(\Microsoft\…)은 건드리지 못합니다.</summary>
+    /// <summary>예약 작업 끄기. Microsoft 정식 작업(\Microsoft\…)은 건드리지 못합니다.</summary>
     public sealed class TaskOffFixer : IFixer
     {
         /// <summary>

@@ -11,7 +11,7 @@ namespace PCSolver.Core
     /// <summary>
     /// '고친 내역' 전용 폴더(관리자 전용 'undo' 폴더)에 기록을 한 파일씩 남긴다.
     /// 호출자가 임시 폴더 같은 곳을 넘겨 '되돌리기' 파일을 심어 두지 못하게 하려고
-    /// 기본 위치는 OpenAdminOnly 뿐이다(원칙 3-2).
+    /// 기본 위치는 OpenAdminOnly 뿐이다.
     /// </summary>
     public class UndoStore
     {
@@ -19,7 +19,7 @@ namespace PCSolver.Core
         /// Shared by write and read. A record that serializes beyond this size is refused at save
         /// time, so every saved file can be read back.
         /// </summary>
-        public const int MaxFileBytes = 64 * 1024;     // 이보다 큰 파일은 읽지 않는다(원칙 7).
+        public const int MaxFileBytes = 64 * 1024;     // 이보다 큰 파일은 읽지 않는다.
 
         private readonly string _dir;
         private readonly object _gate = new object();
@@ -80,7 +80,7 @@ namespace PCSolver.Core
                     foreach (string file in Directory.GetFiles(_dir, "*.json"))
                     {
                         if (!file.EndsWith(".json", StringComparison.OrdinalIgnoreCase)) continue;
-                        var r = TryRead(file);          // 한 파일이 깨져도 목록 전체가 멈추지 않는다(원칙 1-3)
+                        var r = TryRead(file);          // 한 파일이 깨져도 목록 전체가 멈추지 않는다
                         if (r != null) list.Add(r);
                     }
                 }
@@ -160,7 +160,7 @@ namespace PCSolver.Core
             }
             catch (Exception)
             {
-                return null;                                              // 깨진 기록은 건너뛴다(원칙 1-3)
+                return null;                                              // 깨진 기록은 건너뛴다
             }
         }
 

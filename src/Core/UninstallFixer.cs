@@ -7,7 +7,7 @@ using PCSolver.Core.Parse;
 namespace PCSolver.Core
 {
     /// <summary>
-    /// 지우기 프로그램 실행 (5.3).
+    /// 지우기 프로그램 실행.
     ///
     /// 되돌릴 수 없지만 되돌릴 수 있게 만들 수도 없는 종류는
     /// Undo 에서 못 고친다고 분명히 답해야 한다
@@ -120,7 +120,7 @@ namespace PCSolver.Core
             return FixHelp.Fail("지운 프로그램은 되돌릴 수 없습니다.");
         }
 
-        // ---------------- 전개 (4.4 규칙 6) ----------------
+        // ---------------- 전개 ----------------
         private bool ExpandKnown(string cmd, out string expanded)
         {
             bool unknown = false;
@@ -217,7 +217,7 @@ namespace PCSolver.Core
             return true;
         }
 
-        /// <summary>Program Files 두 개와 Windows\System32, Windows\SysWOW64 만 (4.4 규칙 9).</summary>
+        /// <summary>Program Files 두 개와 Windows\System32, Windows\SysWOW64 만.</summary>
         private bool UnderAllowedRoot(string path)
         {
             if (string.IsNullOrEmpty(path)) return false;
@@ -265,7 +265,7 @@ namespace PCSolver.Core
     }
 
     /// <summary>
-    /// 윈도우 경로 (4.4 규칙 6). 정해진 이름만 알고 모르면 전개하지 않는다.
+    /// 윈도우 경로. 정해진 이름만 알고 모르면 전개하지 않는다.
     /// 알 수 없는 이름이 있으면 그 명령은 쓰지 않는다.
     /// </summary>
     public sealed class SystemFolders
@@ -277,7 +277,7 @@ namespace PCSolver.Core
         public string SystemDirectory { get; set; }
 
         /// <summary>
-        /// 4.5 의 ExpandString 판단을 대신해 정해진 이름만 푼다.
+        /// ExpandString 판단을 대신해 정해진 이름만 푼다.
         /// 값을 넘겨 받는 경로는 두지 않는다 — 두 곳이 각자 풀면 이름이 더 늘 때 어긋난다.
         /// </summary>
         public string Resolve(string name)

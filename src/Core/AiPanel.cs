@@ -243,7 +243,7 @@ namespace PCSolver.Core
                 // number and do not count toward the 1/2/3 feedback choices.
                 if (c == null || string.IsNullOrWhiteSpace(c.Cause)) continue;
                 k++;
-                var parts = (c.Steps ?? new List<string?>())
+                var steps = (c.Steps ?? new List<string?>())
                     .Where(s => !string.IsNullOrWhiteSpace(s)).Select(s => s!.Trim()).ToList();
                 var x = AiTexts.SplitCause(c.Cause, c.Why);
                 var h = string.IsNullOrWhiteSpace(c.HowToCheck) ? null : c.HowToCheck!.Trim();
@@ -257,12 +257,12 @@ namespace PCSolver.Core
                     Guesses = Lines(c.Guesses),
                     Likelihood = AiTexts.Likelihood(c.Likelihood),
                     HowToCheck = h,
-                    Steps = parts,
+                    Steps = steps,
                     // Screens by how the result screen does it — the how-to line and the
                     // step names are checked together, so a middle step names its screen too.
-                    Screens = WinScreens.Find(h + "\n" + string.Join("\n", parts), null),
+                    Screens = WinScreens.Find(h + "\n" + string.Join("\n", steps), null),
                     StepsText = string.Join("\n",
-                        parts.Select((s, n) => (n + 1).ToString() + ". " + s)),
+                        steps.Select((s, n) => (n + 1).ToString() + ". " + s)),
                     Parts = string.IsNullOrWhiteSpace(c.Parts) ? null : c.Parts!.Trim(),
                     Evidence = (c.Evidence ?? new List<string?>())
                         .Where(e => !string.IsNullOrWhiteSpace(e)).Select(e => e!.Trim()).ToList(),
@@ -274,13 +274,13 @@ namespace PCSolver.Core
             m.FeedbackQuestion = "AI 가 말한 원인이 맞았나요? (안 눌러도 됩니다)";
             var fb = v.Feedback;
             m.FeedbackChoice = fb == null ? null : fb.Choice;
-            int n2 = m.Candidates.Count;
+            int candidateCount = m.Candidates.Count;
             // 1/2/3 only up to the causes this diagnosis gave — never a choice with
             // nothing behind it. A choice already on record always stays.
             for (int i = 1; i <= 3; i++)
             {
                 var ch = i.ToString(CultureInfo.InvariantCulture);
-                if (i <= n2 || m.FeedbackChoice == ch)
+                if (i <= candidateCount || m.FeedbackChoice == ch)
                     m.FeedbackOptions.Add(new AiFeedbackOption
                         { Text = AiTexts.ChoiceNumber(i), Choice = ch, Selected = m.FeedbackChoice == ch });
             }

@@ -67,11 +67,11 @@ namespace PCSolver.Core
         /// <summary>
         /// -1 means the value was not read; this also applies to the other -1 defaults below.
         /// </summary>
-        public double MemoryUsedPct { get; set; } = -1d;
+        public double MemoryUsedPct { get; set; } = AppInfo.Unknown;
         public List<DriveSpace> Drives { get; set; } = new List<DriveSpace>();
         public List<string> RecentUpdates { get; set; } = new List<string>();
-        public double UptimeDays { get; set; } = -1d;
-        public int StartupCount { get; set; } = -1;
+        public double UptimeDays { get; set; } = AppInfo.Unknown;
+        public int StartupCount { get; set; } = AppInfo.Unknown;
     }
 
     public class DriveSpace
@@ -98,9 +98,9 @@ namespace PCSolver.Core
         /// <summary>
         /// -1 means the drive did not report the value; 0 is a real reading.
         /// </summary>
-        public int LifeUsedPct { get; set; } = -1;
-        public int SparePct { get; set; } = -1;
-        public int SpareThreshold { get; set; } = -1;
+        public int LifeUsedPct { get; set; } = AppInfo.Unknown;
+        public int SparePct { get; set; } = AppInfo.Unknown;
+        public int SpareThreshold { get; set; } = AppInfo.Unknown;
     }
 
     public class Fingerprint
@@ -204,7 +204,7 @@ namespace PCSolver.Core
         public bool? RestoreOn { get; set; }
         public bool RestorePolicyOff { get; set; }
         public bool RestoreNeedsAdmin { get; set; }
-        public int RestorePoints { get; set; } = -1;
+        public int RestorePoints { get; set; } = AppInfo.Unknown;
         public DateTime? RestoreLastUtc { get; set; }
         public bool? FileHistoryOn { get; set; }
         public DateTime? FileHistoryLastUtc { get; set; }
@@ -218,7 +218,7 @@ namespace PCSolver.Core
     public class SpaceItem
     {
         public string Kind { get; set; }
-        public long Bytes { get; set; } = -1;
+        public long Bytes { get; set; } = AppInfo.Unknown;
         public bool Partial { get; set; }
         public bool Cleanable { get; set; }
         public bool NeedsAdmin { get; set; }
@@ -263,7 +263,7 @@ namespace PCSolver.Core
     {
         public List<DiskHealthInfo> Disks { get; set; } = new List<DiskHealthInfo>();
         public List<DriveSpace> Drives { get; set; } = new List<DriveSpace>();
-        public int BugChecks30d { get; set; } = -1;
+        public int BugChecks30d { get; set; } = AppInfo.Unknown;
         public List<Parse.BugCheckRecord> BugCheckRecords { get; set; }
         public bool BugChecksCapped { get; set; }
         public List<Parse.DumpCulprit> DumpCulprits { get; set; }
@@ -320,7 +320,7 @@ namespace PCSolver.Core
         public bool IsShared { get; set; }
         public string ShareName { get; set; }
         public int Jobs { get; set; }
-        public int StuckJobs { get; set; } = -1;
+        public int StuckJobs { get; set; } = AppInfo.Unknown;
     }
 
     /// <summary>

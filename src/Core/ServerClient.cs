@@ -372,7 +372,7 @@ namespace PCSolver.Core
                         string findingId = fix == null ? null : Text(fix, "findingId");
                         if (!string.IsNullOrEmpty(findingId))
                         {
-                            candidate.Fix = new Core.AiFix
+                            candidate.Fix = new AiFix
                             {
                                 FindingId = findingId,
                                 FixKind = Text(fix, "fixKind"),

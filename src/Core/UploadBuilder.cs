@@ -123,12 +123,12 @@ namespace PCSolver.Core
             // sends null.
             if (f.Category != Category.Adware || f.Severity == Severity.Ok ||
                 f.Data == null) return null;
-            string noExt;
-            if (!f.Data.TryGetValue("adName", out noExt) || string.IsNullOrWhiteSpace(noExt)) return null;
+            string adName;
+            if (!f.Data.TryGetValue("adName", out adName) || string.IsNullOrWhiteSpace(adName)) return null;
             // Backslashes are made uniform and a trailing one is trimmed first, so that
             // GetFileName returns the last part rather than an empty string. For example,
             // "C:/x/ad.exe/" gives "ad.exe".
-            var u = Scrub.UserPaths(Path.GetFileName(noExt.Trim().Replace('/', '\\').TrimEnd('\\'))).Trim();
+            var u = Scrub.UserPaths(Path.GetFileName(adName.Trim().Replace('/', '\\').TrimEnd('\\'))).Trim();
             if (u.Length == 0) return null;
             // Cut at 80 characters, after scrubbing, so the sent name never exceeds 80.
             return u.Length <= 80 ? u : u.Substring(0, 80);

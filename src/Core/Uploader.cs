@@ -15,7 +15,7 @@ namespace PCSolver.Core
         public const string RejectedFolder = "rejected";
 
         /// <summary>읽을 파일의 가장 큰 크기 — 비정상 파일 방어.</summary>
-        private const long MaxFileBytes = 2097152;
+        private const long MaxFileBytes = 2 * 1024 * 1024;
 
         private readonly ServerClient _client;
         private readonly string _dir;
@@ -59,10 +59,10 @@ namespace PCSolver.Core
                     var names = new HashSet<string>(only.Where(n => !string.IsNullOrEmpty(n)),
                                                     StringComparer.OrdinalIgnoreCase);
                     // 고르지 않은 점검의 아이디를 붙잡아 그에 딸린 고친 결과가 먼저 가지 않게 합니다.
-                    foreach (var add in queue.Where(f => !f.IsFix && !names.Contains(f.Name)))
+                    foreach (var skipped in queue.Where(f => !f.IsFix && !names.Contains(f.Name)))
                     {
-                        var id0 = TryReadScanId(add.Path);
-                        if (id0 != null) heldScans.Add(id0);
+                        var heldId = TryReadScanId(skipped.Path);
+                        if (heldId != null) heldScans.Add(heldId);
                     }
                     queue = queue.Where(f => names.Contains(f.Name)).ToList();
                 }

@@ -50,7 +50,7 @@ namespace PcServer
         private readonly Dictionary<string, Fix> _fixes = new Dictionary<string, Fix>(StringComparer.Ordinal);
         private readonly Random _random = new Random();
         private HttpListener _listener;
-        private int _reports;
+        private int _reportCount;
 
         private sealed class Scan
         {
@@ -77,7 +77,7 @@ namespace PcServer
         public string BaseUrl { get { return "http://127.0.0.1:" + Port.ToString(CultureInfo.InvariantCulture); } }
         public string ErrorReportUrl { get { return BaseUrl + "/api/error-report"; } }
         public string ReportDir { get { return _o.ReportDir ?? Path.Combine(Here, "error_reports"); } }
-        public int ErrorReportCount { get { lock (_gate) return _reports; } }
+        public int ErrorReportCount { get { lock (_gate) return _reportCount; } }
 
         /// <summary>Adds a pairing code, good for one pairing within 10 minutes, for the given customer (null = the options' customer).</summary>
         public string NewCode(string code = null, string customerName = null)
@@ -497,7 +497,7 @@ namespace PcServer
             string name = DateTime.UtcNow.ToString("yyyyMMddHHmmssfff", CultureInfo.InvariantCulture) + "_"
                 + Guid.NewGuid().ToString("N").Substring(0, 8) + ".json";
             File.WriteAllText(Path.Combine(ReportDir, name), body, new UTF8Encoding(false));
-            lock (_gate) _reports++;
+            lock (_gate) _reportCount++;
             Console.WriteLine("오류 보고: " + Str(j, "kind") + " / " + Str(j, "task"));
             answer = new { ok = true };
             return 200;

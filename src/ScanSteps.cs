@@ -31,7 +31,7 @@ namespace PCSolver
                 new Core.Collect.RecentChangesStep(),
                 new Core.Collect.BrowserStep(),
                 new Core.Collect.AdNamesStep(App.ServerUrl),
-                // 백신 탐지 이력(scan/defender_history.py).
+                // 백신 탐지 이력.
                 new Core.Collect.DefenderHistoryStep(),
                 // 연결·장치 묶음 — tamper·dns는 하나의 TamperDnsStep로 한 번에 수집한다.
                 new Core.Collect.ConnectionStep(),
@@ -46,15 +46,15 @@ namespace PCSolver
                 new Core.Collect.UsbHistoryStep(),
             };
             // DumpStep is only ever appended last, after every other step, and only when the
-            // switch is on; the switch currently always returns true.
+            // switch is on; the switch follows CrashFeatures.DumpDriverEnabled.
             if (DumpDriverSwitch()) steps.Add(new Core.Collect.DumpStep());
             return steps;
         }
 
-        /// <summary>점검보고서 내보내기(scan/dumps.py) 드라이버를 넣을지 정한다.</summary>
+        /// <summary>블루스크린 덤프(원인 드라이버) 단계를 넣을지 정한다.</summary>
         private static bool DumpDriverSwitch()
         {
-            return true;
+            return Core.Judge.CrashFeatures.DumpDriverEnabled;
         }
     }
 }

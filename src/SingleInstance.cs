@@ -78,10 +78,9 @@ namespace PCSolver
         {
             try
             {
-                bool created;
                 // AutoReset means each Set wakes the listener once and then resets, so one second
                 // launch gives one onWake.
-                _wake = new EventWaitHandle(false, EventResetMode.AutoReset, EventName, out created);
+                _wake = new EventWaitHandle(false, EventResetMode.AutoReset, EventName, out _);
             }
             catch (Exception ex)
             {

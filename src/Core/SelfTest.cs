@@ -554,9 +554,9 @@ namespace PCSolver.Core
                     PerfSampler.DefaultInterval, System.Threading.CancellationToken.None, null,
                     delegate { });
                 if (perf == null || perf.Seconds != 60) return "잰 시간이 60초가 아님";
-                var rep2 = new ScanResult();
-                PerfJudge.Attach(rep2, perf);
-                var slow = rep2.Findings.FirstOrDefault(f => f.Id == "perf:cpu");
+                var perfResult = new ScanResult();
+                PerfJudge.Attach(perfResult, perf);
+                var slow = perfResult.Findings.FirstOrDefault(f => f.Id == "perf:cpu");
                 if (slow == null) return "perf:cpu 줄이 없음";
                 string e = Expect(slow, Severity.Caution, null);
                 if (e != null) return e;
@@ -654,13 +654,13 @@ namespace PCSolver.Core
                 if (f == null || f.FixKind != null) return "손으로 정한 IP 랜카드에 DNS 고치기가 붙음";
                 // 점검 뒤 hosts 파일이 또 바뀌었으면 고치기는 그 파일을 쓰지 않는다
                 var tamper = TamperWorld.Make();
-                var score = TamperJudge.Judge(tamper.Inputs()).First(x => x.FixKind == "hosts-clean");
+                var hostsFinding = TamperJudge.Judge(tamper.Inputs()).First(x => x.FixKind == "hosts-clean");
                 // The hosts file is changed after judging. The fixer has to see that the content
                 // differs from what it judged, refuse, leave no undo record and leave the new file
                 // untouched.
                 tamper.Ops.Hosts = HostsFile.Encode("1.1.1.1 changed.example\r\n");
                 UndoRecord undo;
-                var got = new HostsCleanFixer().Apply(score, tamper.Ops, out undo);
+                var got = new HostsCleanFixer().Apply(hostsFinding, tamper.Ops, out undo);
                 if (got.Ok || undo != null || HostsFile.Decode(tamper.Ops.Hosts) != "1.1.1.1 changed.example\r\n")
                     return "바뀐 hosts 를 썼음";
                 return null;
@@ -828,7 +828,7 @@ namespace PCSolver.Core
                 delegate { return fxWorld.ScanNow().Findings; });
 
             // The snapshot is taken before any fix. The undo check later expects an exact match.
-            string snapshot0 = Snapshot(fxWorld.Ops);
+            string snapshotBefore = Snapshot(fxWorld.Ops);
             var current = fxWorld.ScanNow().Findings;
             var plan = FixPlan.Build(current);
 
@@ -937,7 +937,7 @@ namespace PCSolver.Core
                 // the flag byte would fail this comparison.
                 if (v == null || !v.SequenceEqual(PrevApproved))
                     return "StartupApproved 이전 값이 그대로 돌아오지 않음";
-                if (Snapshot(fxWorld.Ops) != snapshot0) return "처음 모습과 다름";
+                if (Snapshot(fxWorld.Ops) != snapshotBefore) return "처음 모습과 다름";
                 return null;
             });
 
@@ -967,9 +967,9 @@ namespace PCSolver.Core
                 // Fail makes that MemoryOps call fail, so writing the disabled flag cannot
                 // succeed.
                 bad.Ops.Fail("SetRegistryBytes");
-                string dir2 = Path.Combine(work, "undo-fail");
-                Directory.CreateDirectory(dir2);
-                var strict = new FixRunner(bad.Ops, new UndoStore(dir2),
+                string failUndoDir = Path.Combine(work, "undo-fail");
+                Directory.CreateDirectory(failUndoDir);
+                var strict = new FixRunner(bad.Ops, new UndoStore(failUndoDir),
                     Fixers.All(delegate { return FakeSid; }),
                     delegate { return bad.ScanNow().Findings; });
                 var p = FixPlan.Build(
@@ -981,7 +981,7 @@ namespace PCSolver.Core
                         bad.Ops.RegistryBytes.GetOrNull(World.ApprovedKeyOf(BadStartup))))
                     return "실패했는데 꺼짐 표시가 남음";
                 // 되돌리기 기록은 남지 않아야 한다
-                if (new UndoStore(dir2).List().Count != 0) return "실패한 일의 되돌리기 기록이 남음";
+                if (new UndoStore(failUndoDir).List().Count != 0) return "실패한 일의 되돌리기 기록이 남음";
                 return null;
             });
 
@@ -989,9 +989,9 @@ namespace PCSolver.Core
             {
                 var bad = new World(rules);
                 bad.Ops.Fail("DeleteSpoolFiles");
-                string dir2 = Path.Combine(work, "undo-fail2");
-                Directory.CreateDirectory(dir2);
-                var strict = new FixRunner(bad.Ops, new UndoStore(dir2),
+                string spoolFailUndoDir = Path.Combine(work, "undo-fail2");
+                Directory.CreateDirectory(spoolFailUndoDir);
+                var strict = new FixRunner(bad.Ops, new UndoStore(spoolFailUndoDir),
                     Fixers.All(delegate { return FakeSid; }),
                     delegate { return bad.ScanNow().Findings; });
                 var p = FixPlan.Build(
@@ -1021,18 +1021,17 @@ namespace PCSolver.Core
                 f.Data["uninstall"] =
                     "MsiExec.exe /X{12345678-ABCD-1234-ABCD-1234567890AB}";
                 UndoRecord undo;
-                var fx = new UninstallFixer(null);
-                var ask = fx.Apply(f, api, out undo);
+                var rebootRequired = new UninstallFixer(null).Apply(f, api, out undo);
                 // The fixer has to add silent, no-reboot switches at the end of the registry
                 // uninstall string.
                 if (passed == null || !passed.EndsWith(" /qn /norestart", StringComparison.Ordinal))
                     return "인수에 /norestart 가 없음: " + passed;
-                if (!ask.Ok || ask.Message.IndexOf("다시 시작해야 마무리됩니다", StringComparison.Ordinal) < 0)
+                if (!rebootRequired.Ok || rebootRequired.Message.IndexOf("다시 시작해야 마무리됩니다", StringComparison.Ordinal) < 0)
                     return "3010 이 성공 + 다시 시작 안내가 아님";
                 code = 1641;
-                var askNo = new UninstallFixer(null).Apply(f, api, out undo);
+                var rebootInitiated = new UninstallFixer(null).Apply(f, api, out undo);
                 // Exit code 1641 is not treated as fixed; it must ask for attention.
-                if (!askNo.NeedsAttention || ScreenState.IsFixed(askNo)) return "1641 을 「고침」 으로 말함 (확인 필요여야 함)";
+                if (!rebootInitiated.NeedsAttention || ScreenState.IsFixed(rebootInitiated)) return "1641 을 「고침」 으로 말함 (확인 필요여야 함)";
                 return null;
             });
 
@@ -1055,14 +1054,14 @@ namespace PCSolver.Core
                 // 인쇄 갈래를 못 살핀 것으로 건다 → 「인쇄 대기 비우기」 줄이 그 갈래에서 나왔으니
                 // 「다시 확인해 보니 문제가 없어졌습니다」 로 서면 안 된다
                 var bad = new World(rules);
-                string dir3 = Path.Combine(work, "undo-unread");
-                Directory.CreateDirectory(dir3);
-                var runner3 = new FixRunner(bad.Ops, new UndoStore(dir3),
+                string unreadUndoDir = Path.Combine(work, "undo-unread");
+                Directory.CreateDirectory(unreadUndoDir);
+                var unreadRunner = new FixRunner(bad.Ops, new UndoStore(unreadUndoDir),
                     Fixers.All(delegate { return FakeSid; }),
                     delegate() { var s = bad.ScanNow(); s.UnreadCategories.Add(Category.Printer); return s; });
-                var plan3 = FixPlan.Build(bad.ScanNow().Findings
+                var spoolPlan = FixPlan.Build(bad.ScanNow().Findings
                     .Where(f => f.FixKind == "spool-clear").ToList());
-                var got = runner3.Run(plan3, null, CancellationToken.None, null);
+                var got = unreadRunner.Run(spoolPlan, null, CancellationToken.None, null);
                 if (got.Count != 1 || !got[0].Ok) return "고치기가 안 됨";
                 if (got[0].Verified || got[0].Message.IndexOf("다시 살펴보지 못해 확인하지 못했습니다", StringComparison.Ordinal) < 0)
                     return "확인 못 함인데 확인됨으로 보임";
@@ -1072,17 +1071,17 @@ namespace PCSolver.Core
             rep.Check("고친 뒤 다시 점검이 진행을 알린다 (단계를 하기 전 0/1 → 다 끝나 1/1), 고치기 진행도 하기 전에 알린다", delegate
             {
                 var bad = new World(rules);
-                string dir3 = Path.Combine(work, "undo-progress");
-                Directory.CreateDirectory(dir3);
-                var runner3 = new FixRunner(bad.Ops, new UndoStore(dir3),
+                string progressUndoDir = Path.Combine(work, "undo-progress");
+                Directory.CreateDirectory(progressUndoDir);
+                var progressRunner = new FixRunner(bad.Ops, new UndoStore(progressUndoDir),
                     Fixers.All(delegate { return FakeSid; }),
                     delegate(IProgress<ValueTuple<int, int, string>> p) { return bad.ScanNow(p); });
-                var plan3 = FixPlan.Build(bad.ScanNow().Findings
+                var spoolPlan = FixPlan.Build(bad.ScanNow().Findings
                     .Where(f => f.FixKind == "spool-clear").ToList());
                 // 고치기 진행과 다시 점검 진행을 따로 모은다
                 var fixProg = new List<ValueTuple<int, int, string>>();
                 var progress = new List<ValueTuple<int, int, string>>();
-                var got = runner3.Run(plan3, new ListReport(fixProg), CancellationToken.None, new ListReport(progress));
+                var got = progressRunner.Run(spoolPlan, new ListReport(fixProg), CancellationToken.None, new ListReport(progress));
                 if (got.Count != 1 || !got[0].Ok) return "고치기가 안 됨";
                 // Fix progress is expected as two reports: before the step (0, with the step text)
                 // and after it (1, text null).
@@ -1704,7 +1703,7 @@ namespace PCSolver.Core
             {
                 // The Id is masked the same way the upload does. The backslashes are then escaped
                 // by hand so the string stays valid JSON.
-                string hostile = Scrub.UserPaths(UserPathRowId).Replace("\\", "\\\\");
+                string maskedId = Scrub.UserPaths(UserPathRowId).Replace("\\", "\\\\");
                 return "{\"state\":\"first\",\"failKind\":null,\"reviewSameAi\":false,\"reviewReason\":null," +
                     "\"answer\":{\"summary\":\"예시 설명\",\"confidence\":\"medium\",\"candidates\":[" +
                     "{\"rank\":1,\"cause\":\"예시 원인 1\",\"likelihood\":\"high\",\"evidence\":[\"spool\"]," +
@@ -1712,7 +1711,7 @@ namespace PCSolver.Core
                     "\"fixKind\":\"spool-clear\",\"name\":\"예시\"},\"parts\":null}," +
                     "{\"rank\":2,\"cause\":\"예시 원인 2\",\"likelihood\":\"medium\",\"evidence\":[]," +
                     "\"howToCheck\":\"\",\"steps\":[]," +
-                    "\"fix\":{\"findingId\":\"" + hostile + "\",\"fixKind\":\"run-entry-off\",\"name\":\"예시\"},\"parts\":null},"
+                    "\"fix\":{\"findingId\":\"" + maskedId + "\",\"fixKind\":\"run-entry-off\",\"name\":\"예시\"},\"parts\":null},"
                     + "{\"rank\":3,\"cause\":\"예시 원인 3\",\"likelihood\":\"low\",\"evidence\":[],\"howToCheck\":\"\"," +
                     "\"steps\":[],\"fix\":{\"findingId\":\"spool\",\"fixKind\":\"uninstall\",\"name\":\"예시\"},\"parts\":\"예시 부품\"}" +
                     "],\"sources\":[]},\"feedback\":null,\"pendingNew\":null}";

@@ -359,7 +359,7 @@ namespace PCSolver.Views
             string text = UploadTexts.UploadResult(summary);
             // A cancel with no failures gets the default text colour. Any failure, or a missing
             // summary because of an exception, shows red.
-            Brush tone = ok ? GoodBrush : (summary != null && summary.Cancelled && summary.Failed == 0 ? (Brush)null : ErrorBrush);
+            Brush tone = ok ? GoodBrush : (summary != null && summary.Cancelled && summary.Failed == 0 ? null : ErrorBrush);
 
             // 보낸 뒤 남은 것으로 미리 보기를 다시 그리고, 그 위에 결과 문구를 얹는다.
             bool leftPending = PerfPending;

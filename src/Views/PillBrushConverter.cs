@@ -7,7 +7,7 @@ using PCSolver.Core;
 namespace PCSolver.Views
 {
     /// <summary>
-    /// 색필 하나 → 알약 브러시(KR.TONE의 알약용 쌍). 파라미터 "Back"이면 배경색, 아니면 글자색.
+    /// RowTone 하나 → 알약 브러시(글자 브러시의 알약용 쌍). 파라미터 "Back"이면 배경색, 아니면 글자색.
     /// 중성회색 계열 + 의미색 계열.
     /// </summary>
     public class PillBrushConverter : IValueConverter

@@ -67,7 +67,7 @@ namespace PCSolver.Views
         private string _aiOtherText = "";
         private TimeSpan _aiClockOffset = TimeSpan.Zero;
 
-        // 현재 걸러 보는 표시 상태 — 내는 글의 모양에는 들지 않아요(INV-8).
+        // 현재 걸러 보는 표시 상태 — 내는 글의 모양에는 들지 않아요.
         private SummaryCard _filter;
         // 지금 펼쳐 둔 줄.
         private RowView _expanded;
@@ -103,7 +103,7 @@ namespace PCSolver.Views
             var h = PropertyChanged; if (h != null) h(this, new PropertyChangedEventArgs(name));
         }
 
-        // ---- 화면 조각들이 묻는 글(STATE-6) -------------------------------
+        // ---- 화면 조각들이 묻는 글 ----------------------------------------
         private void Refresh()
         {
             RebuildAi();
@@ -129,7 +129,7 @@ namespace PCSolver.Views
         }
         public bool HasHeaderThird { get { return HeaderThirdLine != null; } }
 
-        // ---- AI 진단 패널(INV-3, INV-4, INV-11) ---------------------------
+        // ---- AI 진단 패널 -------------------------------------------------
         // 글은 AiPanel 이 정하고 뷰모델은 받아 둔다.
         public string AiTitle { get { return "AI 진단"; } }
         public string AiStatusText { get { return _ai.StatusText; } }
@@ -564,7 +564,7 @@ namespace PCSolver.Views
         }
         public bool HasCollectorNote { get { return CollectorNote != null; } }
 
-        // ---- 느림 재기(피드백 7.2 D6) -------------------------------------
+        // ---- 느림 재기 ----------------------------------------------------
         public PerfGate Perf { get { return _perf; } }
         public bool ShowPerfStrip { get { return _perf.IsMeasuring; } }
         public string PerfText
@@ -588,7 +588,7 @@ namespace PCSolver.Views
             if (_perfUploadWaiting) Raise("ProgressText");
         }
 
-        // ---- 요약 카드(STATE-3) -------------------------------------------
+        // ---- 요약 카드 ----------------------------------------------------
         private SummaryCounts Counts { get { return ScreenState.Summarize(_current, _handled, _result == null ? null : _result.UnreadCategories); } }
         public string DangerText { get { if (!_hasResult) return "-"; return Counts.DangerText; } }
         public string CautionText { get { if (!_hasResult) return "-"; return Counts.CautionText; } }
@@ -600,7 +600,7 @@ namespace PCSolver.Views
         public string AdwareNote { get { if (!_hasResult) return ""; return Counts.AdwareNote; } }
         public string PrinterNote { get { if (!_hasResult) return ""; return Counts.PrinterNote; } }
 
-        // ---- 카드로 걸러 보기·줄 펼쳐 보기(STATE-6) -----------------------
+        // ---- 카드로 걸러 보기·줄 펼쳐 보기 --------------------------------
         public bool CanFilter { get { return _hasResult; } }
         public SummaryCard Filter { get { return _filter; } }
         public bool DangerSelected { get { return _filter == SummaryCard.Danger; } }
@@ -640,7 +640,7 @@ namespace PCSolver.Views
             // Visible rows are derived from all rows and the filter. Filtering never changes
             // _rows.
             _visibleRows = ScreenState.FilterRows(_rows, _current, _handled, _filter);
-            // 거르기에서 뺀 줄은 펼쳐 두지 않아요(STATE-6.8).
+            // 거르기에서 뺀 줄은 펼쳐 두지 않아요.
             if (_expanded != null && !_visibleRows.Contains(_expanded))
             {
                 _expanded.Expanded = false;
@@ -648,7 +648,7 @@ namespace PCSolver.Views
             }
         }
 
-        // ---- 줄 펼쳐 보기(STATE-6.6~6.10) ---------------------------------
+        // ---- 줄 펼쳐 보기 -------------------------------------------------
         private void SetRows(List<RowView> rows)
         {
             // 펼친 줄은 새 목록에서 같은 항목으로 다시 찾아 펼친다.
@@ -857,7 +857,7 @@ namespace PCSolver.Views
         private void ClearProgress()
         {
             _progressText = null;
-            _bar = ScreenState.BarFor(-1, -1);   // 모르는 진행을 0%로 보여 주지 않는다(P-2)
+            _bar = ScreenState.BarFor(-1, -1);   // 모르는 진행을 0%로 보여 주지 않는다
             StopFixClock();
             _cancelling = false;
             _rechecking = false;
@@ -867,7 +867,7 @@ namespace PCSolver.Views
 
         public void Cancel()
         {
-            // Data plane (INV-4): the cts stays bound to the in-flight task; canceling it only
+            // The cts stays bound to the in-flight task; canceling it only
             // ends that task. It touches no pending file, so a wrong (previous-state) cts can
             // never cancel a newer scan's work. The ct the task observes is immutable.
             var cts = _cts;
@@ -876,7 +876,7 @@ namespace PCSolver.Views
             if (cts != null && _busy != Busy.Idle && !_rechecking)
             {
                 try { cts.Cancel(); } catch (ObjectDisposedException) { }   // 이미 끝난 쪽 — 놔 둬요
-                _cancelling = true;   // 진행 문구도 "그만두는 중"으로 바뀐다(UX-02)
+                _cancelling = true;   // 진행 문구도 "그만두는 중"으로 바뀐다
                 _progressText = _busy == Busy.Fixing ? "그만두는 중 — 지금 하는 고치기가 끝나면 멈춥니다" : "그만두는 중";
                 Raise("ProgressText");   // 문구만 바꾼다 — Busy 는 안 바뀌니 ShowFixStrip 은 그대로예요
             }
@@ -902,7 +902,7 @@ namespace PCSolver.Views
                 // 그만둔 뒤에 온 진행 글은 버린다.
                 if (_cancelling) return;
                 SetProgress(ScreenState.ScanProgressText(p.Done, p.Total, p.Label),
-                            p.Done, p.Total);   // 모르는 합은 (-1,-1) → 0%로 안 보인다(P-2)
+                            p.Done, p.Total);   // 모르는 합은 (-1,-1) → 0%로 안 보인다
             });
             _perf.StopMeasuring();
             var scanDone = new System.Threading.Tasks.TaskCompletionSource<bool>();
@@ -991,7 +991,7 @@ namespace PCSolver.Views
             }
         }
 
-        // ---- 느림 재기(피드백 7.2 D6) -------------------------------------
+        // ---- 느림 재기 ----------------------------------------------------
         // 점검과 함께 느림 재기를 시작한다 — 읽기 틀을 만들지 못하면 건너뛴다.
         private PerfRun StartPerf(System.Threading.Tasks.Task finished)
         {
@@ -1001,8 +1001,7 @@ namespace PCSolver.Views
             if (source == null) return null;
             // This Progress is built on the UI thread, so sampler ticks from the pool refresh the
             // strip there.
-            var tick = new Progress<int>(_ => RaisePerf());   // 스레드 풀의 건수를 화면 스레드로
-            IProgress<int> report = tick;
+            IProgress<int> report = new Progress<int>(_ => RaisePerf());   // 스레드 풀의 건수를 화면 스레드로
             var run = PerfRun.Start(source, PerfSampler.DefaultDuration, PerfSampler.DefaultInterval, left => report.Report(left), null);
             // A final report of 0 is sent however the measurement ends, so the strip clears.
             run.Measure.ContinueWith(_ => report.Report(0), TaskScheduler.Default);   // 다 잰 때 줄을 지운다

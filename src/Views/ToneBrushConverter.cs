@@ -7,7 +7,7 @@ using PCSolver.Core;
 namespace PCSolver.Views
 {
     /// <summary>
-    /// 색필 하나 → 글자 브러시(KR.TONE). 위험 빨강·주의 호박·안내 파랑·정상 초록.
+    /// RowTone 하나 → 글자 브러시. 위험 빨강·주의 호박·안내 파랑·정상 초록.
     /// </summary>
     public class ToneBrushConverter : IValueConverter
     {

@@ -224,7 +224,7 @@ namespace PCSolver.Core
                     if (f.IsFix) p.AddFix(Uploader.LoadFix(f.Path)); else p.AddScan(Uploader.LoadScan(f.Path));
                     // A file that throws halfway may already have added rows to Rows; they stay,
                     // but get no _shownText entry.
-                    p._shownText[f.Name] = TextOf(System.Linq.Enumerable.Skip(p.Rows, start));
+                    p._shownText[f.Name] = TextOf(p.Rows.Skip(start));
                 }
                 catch (Exception ex)
                 {

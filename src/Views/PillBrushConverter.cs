@@ -12,23 +12,23 @@ namespace PCSolver.Views
     /// </summary>
     public class PillBrushConverter : IValueConverter
     {
-        private static System.Windows.Media.Brush Make(byte r, byte g, byte b)
+        private static Brush Make(byte r, byte g, byte b)
         {
-            var brush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(r, g, b));
+            var brush = new SolidColorBrush(Color.FromRgb(r, g, b));
             brush.Freeze();
             return brush;
         }
 
-        private static readonly System.Windows.Media.Brush RedBack = Make(0xFD, 0xE7, 0xE9);
-        private static readonly System.Windows.Media.Brush RedInk = Make(0xA4, 0x26, 0x2C);
-        private static readonly System.Windows.Media.Brush AmberBack = Make(0xFF, 0xF4, 0xCE);
-        private static readonly System.Windows.Media.Brush AmberInk = Make(0x8A, 0x53, 0x00);
-        private static readonly System.Windows.Media.Brush GreenBack = Make(0xDF, 0xF6, 0xDD);
-        private static readonly System.Windows.Media.Brush GreenInk = Make(0x0E, 0x70, 0x0E);
-        private static readonly System.Windows.Media.Brush BlueBack = Make(0xE5, 0xF1, 0xFB);
-        private static readonly System.Windows.Media.Brush BlueInk = Make(0x0F, 0x54, 0x8C);
-        private static readonly System.Windows.Media.Brush GreyBack = Make(0xF0, 0xF0, 0xF0);
-        private static readonly System.Windows.Media.Brush GreyInk = Make(0x5C, 0x5C, 0x5C);
+        private static readonly Brush RedBack = Make(0xFD, 0xE7, 0xE9);
+        private static readonly Brush RedInk = Make(0xA4, 0x26, 0x2C);
+        private static readonly Brush AmberBack = Make(0xFF, 0xF4, 0xCE);
+        private static readonly Brush AmberInk = Make(0x8A, 0x53, 0x00);
+        private static readonly Brush GreenBack = Make(0xDF, 0xF6, 0xDD);
+        private static readonly Brush GreenInk = Make(0x0E, 0x70, 0x0E);
+        private static readonly Brush BlueBack = Make(0xE5, 0xF1, 0xFB);
+        private static readonly Brush BlueInk = Make(0x0F, 0x54, 0x8C);
+        private static readonly Brush GreyBack = Make(0xF0, 0xF0, 0xF0);
+        private static readonly Brush GreyInk = Make(0x5C, 0x5C, 0x5C);
 
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {

@@ -1292,12 +1292,12 @@ namespace PCSolver.Views
                 {
                     // Only undo records created by this run go into the report. Ids are compared
                     // ordinally, and null results and null ids are skipped.
-                    var ids = new System.Collections.Generic.HashSet<string>(
+                    var ids = new HashSet<string>(
                         results.Where(x => x != null && x.UndoId != null).Select(x => x.UndoId),
                         StringComparer.Ordinal);
                     // With no undo ids, or no store, the store is not listed at all.
                     var undos = store == null || ids.Count == 0
-                        ? new System.Collections.Generic.List<UndoRecord>()
+                        ? new List<UndoRecord>()
                         : store.List().Where(u => ids.Contains(u.Id)).ToList();
                     FixReportStore.Save(UploadBuilder.FromFixes(scanId, results, plan, undos, Log.Tail(80)));
                 });

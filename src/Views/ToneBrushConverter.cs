@@ -11,25 +11,25 @@ namespace PCSolver.Views
     /// </summary>
     public class ToneBrushConverter : IValueConverter
     {
-        private static System.Windows.Media.Brush Make(byte r, byte g, byte b)
+        private static Brush Make(byte r, byte g, byte b)
         {
-            var brush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(r, g, b));
+            var brush = new SolidColorBrush(Color.FromRgb(r, g, b));
             // Frozen brushes are read-only and can be shared by every binding and thread without
             // copies.
             brush.Freeze();
             return brush;
         }
 
-        private static readonly System.Windows.Media.Brush Red = Make(0xD1, 0x34, 0x38);
-        private static readonly System.Windows.Media.Brush Amber = Make(0xC8, 0x7F, 0x0A);
-        private static readonly System.Windows.Media.Brush Green = Make(0x10, 0x7C, 0x10);
-        private static readonly System.Windows.Media.Brush Blue = Make(0x0F, 0x6C, 0xBD);
+        private static readonly Brush Red = Make(0xD1, 0x34, 0x38);
+        private static readonly Brush Amber = Make(0xC8, 0x7F, 0x0A);
+        private static readonly Brush Green = Make(0x10, 0x7C, 0x10);
+        private static readonly Brush Blue = Make(0x0F, 0x6C, 0xBD);
 
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             // Non-RowTone values, including null, get gray instead of a tone colour.
             if (!(value is RowTone))
-                return System.Windows.Media.Brushes.Gray;
+                return Brushes.Gray;
             switch ((RowTone)value)
             {
                 // Danger and Failed share red, so a failed repair looks as severe as a danger

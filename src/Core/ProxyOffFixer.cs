@@ -38,26 +38,25 @@ namespace PCSolver.Core
             if (sid.Length == 0)
                 return FixHelp.Fail("지금 사용 중인 계정을 알아내지 못해 끄지 않았습니다.");
 
-            const string setKey = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
             var before = new Dictionary<string, string> { { "sid", sid } };
             bool changed = false, failed = false;
 
             // ProxyEnable 이 1 이면 0 으로 끈다.
-            var enable = ops.GetRegistryDword(Hive, setKey, "ProxyEnable", false);
+            var enable = ops.GetRegistryDword(Hive, TamperRules.InternetSettingsKey, "ProxyEnable", false);
             // Only a value of exactly 1 counts as on. A missing value or any other number is left
             // alone.
             bool wasOn = enable.GetValueOrDefault() == 1;
 
             // AutoConfigURL - 문자열 값일 때에만 지운다.
-            var pacKind = ops.GetRegistryKind(Hive, setKey, "AutoConfigURL", false);
-            string pacUrl = ops.GetRegistryString(Hive, setKey, "AutoConfigURL", false);
+            var pacKind = ops.GetRegistryKind(Hive, TamperRules.InternetSettingsKey, "AutoConfigURL", false);
+            string pacUrl = ops.GetRegistryString(Hive, TamperRules.InternetSettingsKey, "AutoConfigURL", false);
 
             // DefaultConnectionSettings 값의 0x2(프록시)·0x4(PAC) 지우기.
             var conn = ops.GetRegistryBytes(Hive, ConnectionsKey, ConnectionsValue, false);
 
             if (wasOn)
             {
-                if (ops.SetRegistryDword(Hive, setKey, "ProxyEnable", 0, false))
+                if (ops.SetRegistryDword(Hive, TamperRules.InternetSettingsKey, "ProxyEnable", 0, false))
                 { before["enable"] = "1"; changed = true; }
                 else failed = true;
             }
@@ -66,7 +65,7 @@ namespace PCSolver.Core
             if (!String.IsNullOrWhiteSpace(pacUrl) &&
                 (pacKind == RegKind.String || pacKind == RegKind.ExpandString))
             {
-                if (ops.DeleteRegistryValue(Hive, setKey, "AutoConfigURL", false))
+                if (ops.DeleteRegistryValue(Hive, TamperRules.InternetSettingsKey, "AutoConfigURL", false))
                 {
                     before["pac"] = pacUrl;
                     before["pacKind"] = pacKind == RegKind.ExpandString ? "ExpandString" : "String";
@@ -123,22 +122,21 @@ namespace PCSolver.Core
                 (flagChanged && (!Byte.TryParse(oldFlags, out oldFlagsByte) || !Byte.TryParse(newFlags, out newFlagsByte))))
                 return FixHelp.Fail("이 기록이 올바르지 않아 되돌리지 않았습니다.");
 
-            const string setKey = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
             var curConn = ops.GetRegistryBytes(Hive, ConnectionsKey, ConnectionsValue, false);
 
             // 우리가 끈 뒤 그대로인지 본다. 그 사이 다시 바뀌었으면 덮어쓰지 않는다.
             bool pristine =
-                (enable != "1" || ops.GetRegistryDword(Hive, setKey, "ProxyEnable", false).GetValueOrDefault() != 1) &&
-                (pac.Length == 0 || ops.GetRegistryKind(Hive, setKey, "AutoConfigURL", false) == RegKind.Missing) &&
+                (enable != "1" || ops.GetRegistryDword(Hive, TamperRules.InternetSettingsKey, "ProxyEnable", false).GetValueOrDefault() != 1) &&
+                (pac.Length == 0 || ops.GetRegistryKind(Hive, TamperRules.InternetSettingsKey, "AutoConfigURL", false) == RegKind.Missing) &&
                 (!flagChanged ||
                  (curConn != null && curConn.Length >= 12 && curConn.Length <= MaxConnBytes && curConn[8] == newFlagsByte));
             if (!pristine)
                 return FixHelp.Fail("그 사이 프록시 설정이 바뀌어 되돌리지 않았습니다. 인터넷 옵션에서 직접 확인해 주세요.");
 
             bool failed = false;
-            if (enable == "1" && !ops.SetRegistryDword(Hive, setKey, "ProxyEnable", 1, false))
+            if (enable == "1" && !ops.SetRegistryDword(Hive, TamperRules.InternetSettingsKey, "ProxyEnable", 1, false))
                 failed = true;
-            if (pac.Length > 0 && !FixHelp.WriteString(ops, Hive, setKey, "AutoConfigURL", pac, false, pacKind == "ExpandString"))
+            if (pac.Length > 0 && !FixHelp.WriteString(ops, Hive, TamperRules.InternetSettingsKey, "AutoConfigURL", pac, false, pacKind == "ExpandString"))
                 failed = true;
 
             if (flagChanged)

@@ -867,9 +867,9 @@ namespace PCSolver.Views
 
         public void Cancel()
         {
-            // The cts stays bound to the in-flight task; canceling it only
-            // ends that task. It touches no pending file, so a wrong (previous-state) cts can
-            // never cancel a newer scan's work. The ct the task observes is immutable.
+            // The cts stays bound to the in-flight task; canceling it only ends that task. It
+            // touches no pending file, so a wrong (previous-state) cts can never cancel a newer
+            // scan's work. The ct the task observes is immutable.
             var cts = _cts;
             // Cancel does nothing when idle or during a recheck. It only sets the flag and the
             // wording; Busy changes when the task ends.
